@@ -62,6 +62,35 @@ public partial class MainWindow
         catch (Exception ex) { Toast("İstek gönderilemedi", ex.Message, "error"); return false; }
     }
 
+    // -------- Kütüphane --------
+
+    private Task ShowLibrary()
+    {
+        var page = new LibraryPage { Owner = this };
+        var wrap = new StackPanel { Margin = new Thickness(28, 0, 28, 48) };
+        var head = new DockPanel { Margin = new Thickness(0, 6, 0, 24) };
+        var filter = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var all = new RadioButton { Style = Ui.FindStyle("Tab"), GroupName = "libfilter", Content = "Tümü", IsChecked = !libInstalledOnly };
+        var installed = new RadioButton { Style = Ui.FindStyle("Tab"), GroupName = "libfilter", Content = "Yüklü", IsChecked = libInstalledOnly };
+        all.Checked += page.ShowAllGames;
+        installed.Checked += page.ShowInstalledOnly;
+        filter.Children.Add(all);
+        filter.Children.Add(installed);
+        DockPanel.SetDock(filter, Dock.Right);
+        head.Children.Add(filter);
+        var left = new StackPanel();
+        left.Children.Add(Ui.Heading("Kütüphane", 30, new Thickness(0)));
+        page.count = Ui.CreateText("", 13, "Muted", null, new Thickness(0, 2, 0, 0));
+        left.Children.Add(page.count);
+        head.Children.Add(left);
+        wrap.Children.Add(head);
+        page.grid = new WrapPanel { Margin = new Thickness(0, 0, -20, 0) };
+        wrap.Children.Add(page.grid);
+        page.Refresh();
+        SetPage(Ui.PageScroller(wrap));
+        return Task.CompletedTask;
+    }
+
     // -------- Oyun kartları --------
 
     private FrameworkElement LibraryCard(Game g, int order)
@@ -140,48 +169,23 @@ public partial class MainWindow
         body.Children.Add(foot);
         card.Child = body;
 
-        UpdateState();
-        pageUpdaters.Add(UpdateState);
+        var ctx = new CardContext2 { Main = this, Game = g, progress = progress, stateText = stateText, stateBadge = stateBadge, sub = sub, play = play, more = more, card = card, overlay = overlay, order = order };
+        ctx.UpdateState();
+        pageUpdaters.Add(ctx.UpdateState);
 
         // "..." ve karta sağ tık aynı açılır menüyü gösterir.
-        more.Click += (_, _) =>
-        {
-            var packed = PackedPath[g.Id];
-            var cm = Ui.ContextMenu(
-                (g.IsInstalled ? "Tekrar gönder/güncelle" : "Geliştir") + "|File",
-                () => _ = GoDevelop(g.Id, packed ?? "", g.Repo),
-                "Başka bir klasörden seç…|Folder",
-                () => { if (PickFolder("Oyunun dışa aktarılmış klasörünü seç") is { } folder) _ = GoDevelop(g.Id, folder, g.Repo); },
-                "Değiştirilenleri göster|Search",
-                () => _ = GoDiff(g.Id, packed));
-            cm.PlacementTarget = more;
-            cm.IsOpen = true;
-        };
-
-        card.MouseRightButtonUp += (_, e) =>
-        {
-            var packed = PackedPath[g.Id];
-            var cm = Ui.ContextMenu(
-                (g.IsInstalled ? "Tekrar gönder/güncelle" : "Geliştir") + "|File",
-                () => _ = GoDevelop(g.Id, packed ?? "", g.Repo),
-                "Başka bir klasörden seç…|Folder",
-                () => { if (PickFolder("Oyunun dışa aktarılmış klasörünü seç") is { } folder) _ = GoDevelop(g.Id, folder, g.Repo); },
-                "Değiştirilenleri göster|Search",
-                () => _ = GoDiff(g.Id, packed));
-            cm.PlacementTarget = this;
-            cm.IsOpen = true;
-            e.Handled = true;
-        };
+        more.Click += ctx.ShowMoreMenu;
+        card.MouseRightButtonUp += ctx.ShowCardMenu;
 
         // Kapağa ya da başlığa tıklanınca tıklama kartın geri kalanına düşmesin.
-        thumb.MouseLeftButtonUp += (_, e) => { if (g.IsInstalled) { _ = Launch(g.Id, g.Exe); e.Handled = true; } };
-        textCol.MouseLeftButtonUp += (_, e) => { if (g.IsInstalled) { _ = Launch(g.Id, g.Exe); e.Handled = true; } };
+        thumb.MouseLeftButtonUp += ctx.HandleCardClick;
+        textCol.MouseLeftButtonUp += ctx.OpenGamePage;
 
         Ui.HoverZoom(card, pic, 1.05);
-        card.MouseEnter += (_, _) => overlay.Opacity = 1;
-        card.MouseLeave += (_, _) => overlay.Opacity = 0;
+        card.MouseEnter += ctx.ShowOverlay;
+        card.MouseLeave += ctx.HideOverlay2;
 
-        card.Loaded += AnimateIn;
+        card.Loaded += ctx.AnimateIn;
         return card;
     }
 

@@ -10,6 +10,8 @@ using System.Threading.Tasks;
 
 namespace PelreVio;
 
+public enum JobState { Queued, Running, Paused, Done, Failed, Canceled }
+
 public sealed class DownloadJob
 {
     internal CancellationTokenSource? Cts;

@@ -1,60 +1,61 @@
 using System.Linq;
 
 namespace PelreVio {
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+public partial class MainWindow : System.Windows.Window {
     private void ShowSettings() {
         var form = new System.Windows.Controls.Grid(); form.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition()); form.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(14) }); form.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition()); form.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(14) }); form.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-        var fFirst = AddField("Ad", api.FirstName, 0); var fLast = AddField("Soyad", api.LastName, 2); var fNick = AddField("Takma ad (oyunlarda görünür)", api.Nickname, 4);
-        var save = Ui.Btn("Profili kaydet", "Btn.Small", "\uE73E", null, new System.Windows.Thickness(0, 16, 0, 0)); save.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; save.Click += (_, _) => _ = SaveProfile();
+        var sp = new SettingsPage { Main = this, form = form };
+        sp.fFirst = sp.AddField("Ad", api.FirstName, 0); sp.fLast = sp.AddField("Soyad", api.LastName, 2); sp.fNick = sp.AddField("Takma ad (oyunlarda görünür)", api.Nickname, 4);
+        var save = Ui.Btn("Profili kaydet", "Btn.Small", "\uE73E", null, new System.Windows.Thickness(0, 16, 0, 0)); save.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; sp.save = save; save.Click += sp.SaveProfileClick;
 
         var account = new System.Windows.Controls.StackPanel();
         var acc = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 0, 0, 20) };
-        var logout = Ui.Btn("Çıkış yap", "Btn.SmallSecondary", "\uE7E8", () => { Session.Clear(); api.SetToken(null); var w = new OnboardWindow(); System.Windows.Application.Current.MainWindow = w; w.Show(); Close(); }); logout.VerticalAlignment = System.Windows.VerticalAlignment.Center; System.Windows.Controls.DockPanel.SetDock(logout, System.Windows.Controls.Dock.Right); acc.Children.Add(logout);
+        var logout = Ui.Btn("Çıkış yap", "Btn.SmallSecondary", "\uE7E8", sp.SignOut); logout.VerticalAlignment = System.Windows.VerticalAlignment.Center; System.Windows.Controls.DockPanel.SetDock(logout, System.Windows.Controls.Dock.Right); acc.Children.Add(logout);
         acc.Children.Add(Ui.Avatar(api.Nickname, 64, "online"));
         var meta = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(16, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center }; meta.Children.Add(Ui.CreateText(api.Nickname, 20, "Text", System.Windows.FontWeights.SemiBold)); meta.Children.Add(Ui.CreateText(api.Email, 13, "Muted", null, new System.Windows.Thickness(0, 2, 0, 0))); acc.Children.Add(meta);
         account.Children.Add(acc); account.Children.Add(form); account.Children.Add(save);
 
         var downloads = new System.Windows.Controls.StackPanel();
         var dirRow = new System.Windows.Controls.DockPanel();
-        var change = Ui.Btn("Değiştir", "Btn.SmallSecondary", "\uE838", null, new System.Windows.Thickness(10, 0, 0, 0)); var folderBtn = Ui.Btn("Aç", "Btn.SmallSecondary", null, () => { System.IO.Directory.CreateDirectory(Installer.GamesRoot); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = Installer.GamesRoot, UseShellExecute = true }); }, new System.Windows.Thickness(8, 0, 0, 0)); System.Windows.Controls.DockPanel.SetDock(folderBtn, System.Windows.Controls.Dock.Right); System.Windows.Controls.DockPanel.SetDock(change, System.Windows.Controls.Dock.Right); dirRow.Children.Add(folderBtn); dirRow.Children.Add(change);
-        var dirBox = new System.Windows.Controls.Border { Background = Ui.FindBrush("Panel2"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(10), Padding = new System.Windows.Thickness(14, 0, 14, 0), Height = 40 }; System.Windows.Controls.TextBlock pathText = Ui.CreateText(Installer.GamesRoot, 13, "Text"); pathText.VerticalAlignment = System.Windows.VerticalAlignment.Center; dirBox.Child = pathText; dirRow.Children.Add(dirBox);
+        var change = Ui.Btn("Değiştir", "Btn.SmallSecondary", "\uE838", null, new System.Windows.Thickness(10, 0, 0, 0)); var folderBtn = Ui.Btn("Aç", "Btn.SmallSecondary", null, sp.OpenGamesFolder, new System.Windows.Thickness(8, 0, 0, 0)); System.Windows.Controls.DockPanel.SetDock(folderBtn, System.Windows.Controls.Dock.Right); System.Windows.Controls.DockPanel.SetDock(change, System.Windows.Controls.Dock.Right); dirRow.Children.Add(folderBtn); dirRow.Children.Add(change);
+        var dirBox = new System.Windows.Controls.Border { Background = Ui.FindBrush("Panel2"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(10), Padding = new System.Windows.Thickness(14, 0, 14, 0), Height = 40 }; System.Windows.Controls.TextBlock pathText = Ui.CreateText(Installer.GamesRoot, 13, "Text"); pathText.VerticalAlignment = System.Windows.VerticalAlignment.Center; sp.pathText = pathText; dirBox.Child = pathText; dirRow.Children.Add(dirBox);
         downloads.Children.Add(Setting("Kurulum klasörü", "Yeni oyunlar bu klasöre yüklenir. Yüklü oyunlar bulundukları yerde kalır.", null));
         downloads.Children.Add(dirRow);
-        change.Click += (_, _) => { var dlg = new Microsoft.Win32.OpenFolderDialog { Title = "PelreVio kurulum klasörünü seç", InitialDirectory = api.InstallBase }; if (dlg.ShowDialog() == true) { api.InstallBase = dlg.FolderName; pathText.Text = Installer.GamesRoot; Toast(Installer.GamesRoot); } };
-        var reset = Ui.Btn("Varsayılana dön", "Btn.Link", null, () => { api.InstallBase = null; pathText.Text = Installer.GamesRoot; Toast("Varsayılan klasör kullanılacak"); }, new System.Windows.Thickness(2, 10, 0, 0)); reset.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; downloads.Children.Add(reset);
+        change.Click += sp.ChooseInstallFolder;
+        var reset = Ui.Btn("Varsayılana dön", "Btn.Link", null, sp.ResetInstallFolder, new System.Windows.Thickness(2, 10, 0, 0)); reset.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; downloads.Children.Add(reset);
         downloads.Children.Add(Ui.Divider(new System.Windows.Thickness(0, 18, 0, 16)));
-        System.Windows.Controls.TextBlock cacheText = Ui.CreateText("", 12.5, "Muted");
-        downloads.Children.Add(Setting("Görsel önbelleği", "Mağaza görselleri tekrar indirilmesin diye saklanır.", Ui.Btn("Temizle", "Btn.SmallSecondary", null, () => { try { System.IO.Directory.Delete(ImageCache.Dir, true); } catch { } Toast("Görsel önbelleği temizlendi"); cacheText.Text = "Önbellek: " + Ui.Size(ImageCache.SizeOnDisk()) + " · " + ImageCache.Dir; })));
+        System.Windows.Controls.TextBlock cacheText = Ui.CreateText("", 12.5, "Muted"); sp.cacheText = cacheText;
+        downloads.Children.Add(Setting("Görsel önbelleği", "Mağaza görselleri tekrar indirilmesin diye saklanır.", Ui.Btn("Temizle", "Btn.SmallSecondary", null, sp.ClearImageCache)));
         cacheText.Text = "Önbellek: " + Ui.Size(ImageCache.SizeOnDisk()) + " · " + ImageCache.Dir;
         downloads.Children.Add(cacheText);
 
         var general = new System.Windows.Controls.StackPanel();
         System.Windows.Controls.CheckBox startup = new System.Windows.Controls.CheckBox { Style = Ui.FindStyle("Toggle"), IsChecked = StartsWithWindows() };
-        startup.Click += (_, _) => StartWithWindows(startup.IsChecked == true);
+        sp.startup = startup; startup.Click += sp.ToggleStartup;
         general.Children.Add(Setting("Windows ile başlat", "Bilgisayar açılınca PelreVio simge durumunda başlar; davetleri kaçırmazsın.", startup));
         general.Children.Add(Ui.Divider(new System.Windows.Thickness(0, 16, 0, 16)));
         general.Children.Add(Setting("Dil", "PelreVio şu an yalnızca Türkçe.", new System.Windows.Controls.Border { Background = Ui.FindBrush("Panel2"), CornerRadius = new System.Windows.CornerRadius(8), Padding = new System.Windows.Thickness(14, 8, 14, 8), Child = Ui.CreateText("Türkçe", 13.5, "Text", System.Windows.FontWeights.SemiBold) }));
 
         var about = new System.Windows.Controls.StackPanel();
         var updateRow = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 0, 0, 16) };
-        var check = Ui.Btn("Güncellemeleri denetle", "Btn.SmallSecondary", "\uE72C", () => _ = CheckForUpdates(false)); check.VerticalAlignment = System.Windows.VerticalAlignment.Center; System.Windows.Controls.DockPanel.SetDock(check, System.Windows.Controls.Dock.Right); updateRow.Children.Add(check);
+        var check = Ui.Btn("Güncellemeleri denetle", "Btn.SmallSecondary", "\uE72C", sp.CheckUpdates); check.VerticalAlignment = System.Windows.VerticalAlignment.Center; System.Windows.Controls.DockPanel.SetDock(check, System.Windows.Controls.Dock.Right); updateRow.Children.Add(check);
         var appBadge = new System.Windows.Controls.Border { Width = 48, Height = 48, CornerRadius = new System.Windows.CornerRadius(14), Background = Ui.FindBrush("AccentGrad"), Child = new System.Windows.Controls.TextBlock { Text = "O", FontFamily = Ui.Display, FontSize = 28, Foreground = System.Windows.Media.Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(0, -3, 0, 0) } }; updateRow.Children.Add(appBadge);
         var aboutMeta = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center }; aboutMeta.Children.Add(Ui.CreateText("PelreVio", 16, "Text", System.Windows.FontWeights.SemiBold)); aboutMeta.Children.Add(Ui.CreateText("Sürüm " + AppVersion + " · © Telrano Yazılım" + (api.Overridden ? " · Sunucu: " + api.BaseUrl : ""), 12.5, "Muted")); updateRow.Children.Add(aboutMeta);
         about.Children.Add(updateRow);
         var links = new System.Windows.Controls.WrapPanel();
-        links.Children.Add(Ui.Btn("Kullanım Koşulları", "Btn.SmallSecondary", "\uE71B", () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = Api.WebBase + "/terms.html", UseShellExecute = true }), new System.Windows.Thickness(0, 0, 8, 8)));
-        links.Children.Add(Ui.Btn("Lisans Sözleşmesi (EULA)", "Btn.SmallSecondary", "\uE71B", () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = Api.WebBase + "/eula.html", UseShellExecute = true }), new System.Windows.Thickness(0, 0, 8, 8)));
-        links.Children.Add(Ui.Btn("Gizlilik Politikası (KVKK)", "Btn.SmallSecondary", "\uE71B", () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = Api.WebBase + "/privacy.html", UseShellExecute = true }), new System.Windows.Thickness(0, 0, 8, 8)));
-        links.Children.Add(Ui.Btn("Web sitesi", "Btn.SmallSecondary", "\uE774", () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = Api.WebBase, UseShellExecute = true }), new System.Windows.Thickness(0, 0, 8, 8)));
+        links.Children.Add(Ui.Btn("Kullanım Koşulları", "Btn.SmallSecondary", "\uE71B", sp.OpenTerms, new System.Windows.Thickness(0, 0, 8, 8)));
+        links.Children.Add(Ui.Btn("Lisans Sözleşmesi (EULA)", "Btn.SmallSecondary", "\uE71B", sp.OpenEula, new System.Windows.Thickness(0, 0, 8, 8)));
+        links.Children.Add(Ui.Btn("Gizlilik Politikası (KVKK)", "Btn.SmallSecondary", "\uE71B", sp.OpenPrivacy, new System.Windows.Thickness(0, 0, 8, 8)));
+        links.Children.Add(Ui.Btn("Web sitesi", "Btn.SmallSecondary", "\uE774", sp.OpenApiBase, new System.Windows.Thickness(0, 0, 8, 8)));
         about.Children.Add(links);
 
         var danger = new System.Windows.Controls.StackPanel(); danger.Children.Add(Setting("Hesabı sil", "Hesabın, kütüphanen ve arkadaş listen kalıcı olarak silinir. Bu işlem geri alınamaz.", null));
         var delRow = new System.Windows.Controls.DockPanel();
-        var pw = new System.Windows.Controls.PasswordBox { Height = 40 }; var delBtn = Ui.Btn("Hesabımı sil", "Btn.Danger", "\uE74D", null, new System.Windows.Thickness(10, 0, 0, 0)); delBtn.Height = 40; System.Windows.Controls.DockPanel.SetDock(delBtn, System.Windows.Controls.Dock.Right);
+        var pw = new System.Windows.Controls.PasswordBox { Height = 40 }; sp.PasswordBox = pw; var delBtn = Ui.Btn("Hesabımı sil", "Btn.Danger", "\uE74D", null, new System.Windows.Thickness(10, 0, 0, 0)); delBtn.Height = 40; System.Windows.Controls.DockPanel.SetDock(delBtn, System.Windows.Controls.Dock.Right);
         delRow.Children.Add(delBtn); var delRight = new System.Windows.Controls.StackPanel(); delRight.Children.Add(pw); delRow.Children.Add(delRight);
         danger.Children.Add(Ui.CreateText("Onaylamak için şifreni gir", 12.5, "Muted", null, new System.Windows.Thickness(0, 0, 0, 6)));
         danger.Children.Add(delRow);
-        delBtn.Click += (_, _) => _ = DeleteAccount();
+        delBtn.Click += sp.DeleteAccountClick;
         var dangerCard = Section("Tehlikeli bölge", danger);
         dangerCard.BorderBrush = Ui.Hex("#40FF6363");
 

@@ -1,14 +1,21 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Shell;
 using System.Windows.Threading;
 
 namespace PelreVio;
@@ -29,6 +36,377 @@ public partial class MainWindow : Window
 
     [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
+
+    private readonly Api api = new();
+    private readonly DownloadManager downloadManager = new();
+    private readonly List<Game> storeOrder = new();
+    private readonly Dictionary<string, Game> games = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> owned = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Process> running = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<Action> pageUpdaters = new();
+    private string currentKey = "";
+    private Func<Task>? currentShow;
+    private readonly Stack<(string key, Func<Task> show)> history = new();
+    private JsonArray invitesData = new();
+    private readonly DispatcherTimer friendTimer = new() { Interval = TimeSpan.FromSeconds(20) };
+    private readonly DispatcherTimer presenceTimer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private readonly TaskCompletionSource bootDone = new();
+    private string? updateUrl;
+
+    private static string AppVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    public MainWindow(string? link, bool testMode)
+    {
+        this.testMode = testMode;
+        pendingLink = link;
+        InitializeComponent();
+        Title = "PelreVio";
+        Width = 1180;
+        Height = 700;
+        MinWidth = 900;
+        MinHeight = 600;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Background = Ui.FindBrush("Bg");
+        Root.Background = Ui.FindBrush("Bg");
+        WindowChrome.SetWindowChrome(this, new WindowChrome { CaptionHeight = 46, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0), CornerRadius = new CornerRadius(0) });
+        // Başlık şeridine giren düğmeler sürüklemeye değil tıklamaya gitsin.
+        foreach (var el in new[] { (UIElement)MaxBtn.Parent, BackBtn, SearchBox, NavStore })
+            WindowChrome.SetIsHitTestVisibleInChrome(el, true);
+        SourceInitialized += (_, _) =>
+        {
+            int dark = 1; // koyu pencere çerçevesi
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 20, ref dark, sizeof(int));
+        };
+        BootSpin.Content = Ui.Spinner(36);
+        AuthBtnSpin.Content = Ui.Spinner(20, "Text");
+        BackBtn.Visibility = Visibility.Collapsed;
+        downloadManager.Changed += OnDownloadChanged;
+        downloadManager.Completed += OnDownloadCompleted;
+        downloadManager.Failed += j => Toast(j.Game.Title + " indirilemedi", j.Error ?? "", "error");
+        friendTimer.Tick += (_, _) => _ = RefreshSocial();
+        presenceTimer.Tick += (_, _) => _ = SendPresence();
+        Loaded += async (_, _) => await Boot();
+    }
+
+    // ---------------- Açılış ----------------
+    private async Task Boot()
+    {
+        try
+        {
+            if (await api.Resume()) await EnterMain();
+            else ShowAuth();
+        }
+        catch (Exception ex)
+        {
+            ShowAuth();
+            AuthError(ex.Message);
+        }
+        finally { bootDone.TrySetResult(); }
+    }
+
+    private async Task EnterMain()
+    {
+        HideOverlay(BootArea);
+        AuthArea.Visibility = Visibility.Collapsed;
+        MainArea.Visibility = Visibility.Visible;
+        Ui.FadeIn(MainArea, 0, 300);
+        UpdateUserUi();
+        history.Clear();
+        try { await LoadStore(); }
+        catch { /* mağaza sayfası hatayı kendisi gösterir */ }
+        await Navigate("store", ShowStore, false);
+        friendTimer.Start();
+        presenceTimer.Start();
+        _ = RefreshSocial();
+        _ = SendPresence();
+        _ = CheckLauncherUpdate(false);
+        if (pendingLink != null)
+        {
+            string link = pendingLink;
+            pendingLink = null;
+            HandleLink(link);
+        }
+    }
+
+    private void HideOverlay(FrameworkElement overlay) => overlay.Visibility = Visibility.Collapsed;
+
+    private void UpdateUserUi()
+    {
+        UserName.Text = api.Nickname;
+        AvatarHost.Content = Ui.Avatar(api.Nickname, 32, "online");
+        UpdateRunningState();
+    }
+
+    private void UpdateRunningState()
+    {
+        var playing = running.Where(p => !p.Value.HasExited).Select(p => GameTitle(p.Key)).FirstOrDefault();
+        UserState.Text = playing != null ? playing + " oynuyor" : "Çevrimiçi";
+    }
+
+    private async Task Logout()
+    {
+        friendTimer.Stop();
+        presenceTimer.Stop();
+        heroTimer?.Stop();
+        await api.Logout();
+        owned.Clear();
+        friendsData = null;
+        invitesData = new JsonArray();
+        history.Clear();
+        currentKey = "";
+        FriendBadge.Visibility = Visibility.Collapsed;
+        OnlineCount.Text = "";
+        ShowAuth();
+    }
+
+    // ---------------- Gezinme ----------------
+    private async Task Navigate(string key, Func<Task> show, bool remember = true)
+    {
+        if (remember && currentShow != null && currentKey != key) history.Push((currentKey, currentShow));
+        currentKey = key;
+        currentShow = show;
+        // Eski sayfanın güncelleyicileri ve kancaları yeni sayfaya taşınmaz.
+        pageUpdaters.Clear();
+        pageDownloadHook = null;
+        pageSocialHook = null;
+        heroTimer?.Stop();
+        SearchPopup.IsOpen = false;
+        BackBtn.Visibility = history.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        NavStore.IsChecked = key == "store";
+        NavLibrary.IsChecked = key == "library";
+        NavDownloads.IsChecked = key == "downloads";
+        NavFriends.IsChecked = key == "friends";
+        NavSettings.IsChecked = key == "settings";
+        await show();
+    }
+
+    private void SetPage(FrameworkElement page)
+    {
+        PageHost.Children.Clear();
+        PageHost.Children.Add(page);
+        Ui.FadeIn(page, 10, 260);
+    }
+
+    private Task GoGame(string slug) => Navigate("game:" + slug, () => ShowGame(slug));
+
+    private Task OpenLibrary() => ShowLibrary();
+
+    private Task OpenDownloads()
+    {
+        ShowDownloads();
+        return Task.CompletedTask;
+    }
+
+    private Task OpenFriends()
+    {
+        ShowFriends();
+        return Task.CompletedTask;
+    }
+
+    private Task OpenSettings()
+    {
+        ShowSettings();
+        return Task.CompletedTask;
+    }
+
+    private void OnBack(object sender, RoutedEventArgs e)
+    {
+        if (history.Count == 0) return;
+        var (key, show) = history.Pop();
+        _ = Navigate(key, show, false);
+    }
+
+    private void OnNav(object sender, RoutedEventArgs e)
+    {
+        if (sender == NavStore) _ = Navigate("store", ShowStore);
+        else if (sender == NavLibrary) _ = Navigate("library", OpenLibrary);
+        else if (sender == NavDownloads) _ = Navigate("downloads", OpenDownloads);
+        else if (sender == NavFriends) _ = Navigate("friends", OpenFriends);
+        else if (sender == NavSettings) _ = Navigate("settings", OpenSettings);
+    }
+
+    private void OnMiniDl(object sender, RoutedEventArgs e) => _ = Navigate("downloads", OpenDownloads);
+
+    // ---------------- Veri ----------------
+    private async Task LoadStore()
+    {
+        var r = await api.Get("games");
+        var list = (r["games"] as JsonArray ?? new JsonArray()).Where(n => n != null).Select(n => Game.From(n!, api)).ToList();
+        foreach (var g in list)
+        {
+            g.MergeDetail(games.GetValueOrDefault(g.Slug));
+            games[g.Slug] = g;
+        }
+        storeOrder.Clear();
+        storeOrder.AddRange(list);
+        if (api.User == null) return; // giriş ekranı: okunacak kütüphane yok
+        var lib = await api.Get("library");
+        owned.Clear();
+        foreach (var n in lib["games"] as JsonArray ?? new JsonArray())
+            if (n?["slug"]?.ToString() is { Length: > 0 } slug) owned.Add(slug);
+    }
+
+    private async Task<Game?> GetDetail(string slug)
+    {
+        try
+        {
+            var r = await api.Get("game", "&slug=" + Uri.EscapeDataString(slug));
+            var g = Game.From(r["game"]!, api);
+            games[g.Slug] = g;
+            return g;
+        }
+        catch (Api.ApiException e) when (e.Status == 404) { return null; }
+    }
+
+    private async Task RefreshSocial()
+    {
+        if (socialBusy || api.User == null) return;
+        socialBusy = true;
+        try
+        {
+            var friends = await api.Get("friends");
+            var invites = await api.Get("invites");
+            friendsData = friends;
+            invitesData = invites["invites"] as JsonArray ?? new JsonArray();
+            int waiting = ((friends["incoming"] as JsonArray)?.Count ?? 0) + invitesData.Count;
+            FriendBadge.Visibility = waiting > 0 ? Visibility.Visible : Visibility.Collapsed;
+            FriendBadgeText.Text = waiting.ToString();
+            int online = (friends["friends"] as JsonArray)?.Count(u => u?["online"]?.ToString() == "true") ?? 0;
+            OnlineCount.Text = online > 0 ? online + " arkadaş çevrimiçi" : "";
+            pageSocialHook?.Invoke();
+        }
+        catch { /* bir sonraki turda yeniden denenir */ }
+        finally { socialBusy = false; }
+    }
+
+    // ---------------- Bağlantılar ----------------
+    public void HandleLink(string link)
+    {
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Show();
+        Activate();
+        if (link == "show") return;
+        if (api.User == null || MainArea.Visibility != Visibility.Visible)
+        {
+            pendingLink = link; // girişten sonra açılır
+            return;
+        }
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var u)) return;
+        string slug = Uri.UnescapeDataString(u.AbsolutePath.Trim('/'));
+        if (u.Host == "game") _ = GoGame(slug);
+        else if (u.Host == "play") _ = PlayFlow(slug, System.Web.HttpUtility.ParseQueryString(u.Query)["join"]);
+    }
+
+    private void OpenUrl(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception ex) { Toast("Açılamadı", ex.Message, "error"); }
+    }
+
+    private string LegalUrl(string page) => api.BaseUrl + "/" + page;
+
+    private void OnLegal(object sender, RoutedEventArgs e)
+    {
+        string text = (sender as Hyperlink)?.Inlines.FirstInline is Run r ? r.Text : "";
+        OpenUrl(LegalUrl(text.StartsWith("Gizlilik") ? "gizlilik" : text.StartsWith("Çerez") ? "cerez" : "kosullar"));
+    }
+
+    // ---------------- Pencere ----------------
+    private void OnMinimize(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+    private void OnMaximize(object sender, RoutedEventArgs e)
+        => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+
+    private void OnClose(object sender, RoutedEventArgs e) => Close();
+
+    // ---------------- Bildirimler ----------------
+    private void Toast(string title, string text = "", string kind = "info", (string, Action, bool)[]? actions = null)
+    {
+        var (glyph, brush) = kind switch { "success" => (Ui.IcCheck, "Ok"), "error" => (Ui.IcError, "Danger"), _ => (Ui.IcInfo, "Accent") };
+        var row = new DockPanel();
+        var icon = Ui.Icon(glyph, 18, brush, new Thickness(0, 1, 12, 0));
+        icon.VerticalAlignment = VerticalAlignment.Top;
+        row.Children.Add(icon);
+        var body = new StackPanel();
+        body.Children.Add(Ui.CreateText(title, 14, "Text", FontWeights.SemiBold, null, true));
+        if (text.Length > 0) body.Children.Add(Ui.CreateText(text, 12.5, "Muted", null, new Thickness(0, 3, 0, 0), true));
+        row.Children.Add(body);
+        var toast = new Border { Width = 360, Background = Ui.FindBrush("Panel2"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 10, 0, 0), Effect = Ui.Shadow(30, .5, 8), Child = row };
+        void Close() => ToastHost.Children.Remove(toast);
+        if (actions is { Length: > 0 })
+        {
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+            foreach (var (label, action, primary) in actions)
+                buttons.Children.Add(Ui.Btn(label, primary ? "Btn.Small" : "Btn.SmallSecondary", null, () => { Close(); action(); }, new Thickness(0, 0, 8, 0)));
+            body.Children.Add(buttons);
+        }
+        ToastHost.Children.Add(toast);
+        Ui.FadeIn(toast, 12, 260);
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(actions is { Length: > 0 } ? 10 : 5) };
+        timer.Tick += (_, _) => { timer.Stop(); Close(); };
+        timer.Start();
+    }
+
+    // ---------------- Launcher güncellemesi ----------------
+    private async Task CheckLauncherUpdate(bool manual)
+    {
+        try
+        {
+            var r = await api.Get("launcher");
+            string version = r["version"]?.ToString() ?? "";
+            updateUrl = r["url"]?.ToString();
+            if (Version.TryParse(version, out var v) && v > Version.Parse(AppVersion) && !string.IsNullOrEmpty(updateUrl))
+            {
+                UpdateText.Text = $"PelreVio {version} hazır (şu an {AppVersion}).";
+                UpdateBanner.Visibility = Visibility.Visible;
+                if (manual) Toast("Güncelleme var", "PelreVio " + version + " indirilebilir.", "info");
+            }
+            else if (manual) Toast("PelreVio güncel", "Sürüm " + AppVersion + " en son sürüm.", "success");
+        }
+        catch (Exception ex) { if (manual) Toast("Güncelleme denetlenemedi", ex.Message, "error"); }
+    }
+
+    private async void OnUpdateLauncher(object sender, RoutedEventArgs e)
+    {
+        if (updateUrl == null) return;
+        UpdateBtn.IsEnabled = false;
+        UpdateText.Text = "Güncelleme indiriliyor…";
+        try
+        {
+            string exe = Environment.ProcessPath!;
+            using var http = new HttpClient();
+            await File.WriteAllBytesAsync(exe + ".new", await http.GetByteArrayAsync(api.Asset(updateUrl)));
+            // Çalışan exe silinemez ama adı değişebilir: eskisi kenara, yenisi yerine.
+            File.Move(exe, exe + ".old", true);
+            File.Move(exe + ".new", exe);
+            // Yeni sürüm bu süreç kapanınca başlar; tek örnek kilidi o zamana dek serbest kalır.
+            Process.Start(new ProcessStartInfo("cmd.exe", $"/c timeout /t 2 /nobreak >nul & start \"\" \"{exe}\"") { CreateNoWindow = true, UseShellExecute = false });
+            Application.Current.Shutdown();
+        }
+        catch (Exception ex)
+        {
+            UpdateBtn.IsEnabled = true;
+            UpdateText.Text = "Güncelleme indirilemedi.";
+            Toast("Güncellenemedi", ex.Message, "error");
+        }
+    }
+
+    private void OnHideBanner(object sender, RoutedEventArgs e) => UpdateBanner.Visibility = Visibility.Collapsed;
+
+    // ---------------- Arayüz testi ----------------
+    private async Task CaptureAsync(string name, int ms)
+    {
+        await Task.Delay(ms);
+        // --uitest user pass png: görüntü verilen yolun yanına yazılır ("" o yolun kendisi).
+        string full = Path.GetFullPath(Environment.GetCommandLineArgs()[^1]);
+        string file = name.Length == 0 ? full : Path.Combine(Path.GetDirectoryName(full)!, Path.GetFileNameWithoutExtension(full) + "_" + name + ".png");
+        var bmp = new RenderTargetBitmap((int)Math.Max(1, Root.ActualWidth), (int)Math.Max(1, Root.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+        bmp.Render(Root);
+        var png = new PngBitmapEncoder();
+        png.Frames.Add(BitmapFrame.Create(bmp));
+        using var fs = File.Create(file);
+        png.Save(fs);
+    }
 
     // ---------------- Auth ----------------
     private async System.Threading.Tasks.Task LoadAuthArt()

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace PelreVio;
@@ -104,13 +108,13 @@ public partial class MainWindow
                 break;
             case JobState.Paused:
                 actions.Children.Add(Ui.Btn("Devam et", "Btn.SmallSecondary", "\uE768", row.ResumeJob, new Thickness(0, 0, 8, 0)));
-                actions.Children.Add(Ui.IconBtn("\uE711", "İptal", row.CancelFromMenu, 32));
+                actions.Children.Add(Ui.IconBtn("\uE711", "İptal", row.CancelJob, 32));
                 break;
             case JobState.Done:
                 actions.Children.Add(Ui.Btn("Oyna", "Btn.Small", "\uE768", row.OpenGame, null));
                 break;
             case JobState.Failed:
-                actions.Children.Add(Ui.Btn("Tekrar dene", "Btn.Small", "\uE72C", row.ResumeFromMenu, null));
+                actions.Children.Add(Ui.Btn("Tekrar dene", "Btn.Small", "\uE72C", row.ResumeJob, null));
                 break;
         }
         row.UpdateCard();
@@ -313,5 +317,227 @@ public partial class MainWindow
         info.Children.Add(Ui.CreateText(incoming ? "Arkadaşlık isteği gönderdi" : "Yanıt bekleniyor", 12, "Muted", null, null, false));
         dock.Children.Add(info);
         return dock;
+    }
+
+    private sealed class CardContext
+    {
+        public DownloadJob Job;
+        public MainWindow Owner;
+        public Game Game;
+        public Border ThumbnailBorder;
+        public StackPanel ControlPanel;
+        public TextBlock state;
+        public ProgressBar bar;
+        public (FrameworkElement, TextBlock) SizeCell, SpeedCell, EtaCell, PercentCell;
+        public TextBlock file;
+        public string lastCtl;
+
+        internal void ApplyThumbnail(Task<BitmapSource?> t)
+        {
+            if (t.Result != null) ThumbnailBorder.Background = new ImageBrush(t.Result) { Stretch = Stretch.UniformToFill };
+        }
+
+        internal void Refresh()
+        {
+            var j = Job;
+            var g = Game;
+            bar.Value = j.Fraction;
+            state.Text = j.State switch
+            {
+                JobState.Running => j.Verifying ? "Dosyalar doğrulanıyor…"
+                    : j.Total == 0 ? "Hazırlanıyor…"
+                    : j.Verify ? "Onarılıyor" : Installer.InstalledVersion(g.Slug) is string v && v != "partial" ? $"Güncelleniyor · {v} → {g.Version}" : $"İndiriliyor · sürüm {g.Version}",
+                JobState.Paused => "Duraklatıldı · devam ettiğinde kaldığı yerden sürer",
+                JobState.Queued => "Sırada",
+                _ => "",
+            };
+            SizeCell.Item2.Text = j.Total > 0 ? $"{Ui.Size(j.Done)} / {Ui.Size(j.Total)}" : "—";
+            SpeedCell.Item2.Text = j.State == JobState.Running && j.Speed > 0 ? Ui.Speed(j.Speed) : "—";
+            EtaCell.Item2.Text = j.State == JobState.Running ? Ui.Eta(j.Eta) : "—";
+            PercentCell.Item2.Text = $"%{j.Fraction * 100:0}";
+            file.Text = j.File.Length > 0 && j.State == JobState.Running ? j.File : "";
+            var key = j.State.ToString();
+            if (key == lastCtl) return;
+            lastCtl = key;
+            ControlPanel.Children.Clear();
+            if (j.State == JobState.Running) ControlPanel.Children.Add(Ui.Btn("Duraklat", "Btn.SmallSecondary", "\uE769", () => Owner.downloadManager.Pause(j), new Thickness(0, 0, 8, 0)));
+            else ControlPanel.Children.Add(Ui.Btn("Devam et", "Btn.Small", "\uE768", () => Owner.downloadManager.Resume(j), new Thickness(0, 0, 8, 0)));
+            ControlPanel.Children.Add(Ui.Btn("İptal", "Btn.SmallSecondary", "\uE711", () => Owner.downloadManager.Cancel(j)));
+        }
+    }
+
+    private sealed class DownloadCard
+    {
+        public MainWindow Owner;
+        public DownloadJob Job;
+        public Game Game;
+        public TextBlock st;
+        public ProgressBar bar;
+
+        internal void StartNow() => Owner.downloadManager.StartNow(Job);
+
+        internal void PauseJob() => Owner.downloadManager.Pause(Job);
+
+        internal void ResumeJob() => Owner.downloadManager.Resume(Job);
+
+        internal void CancelJob() => Owner.downloadManager.Cancel(Job);
+
+        internal void OpenGame() => Owner.Launch(Game, null);
+
+        internal void UpdateCard()
+        {
+            var j = Job;
+            var g = Game;
+            bar.Value = j.Fraction;
+            bar.Visibility = j.Active ? Visibility.Visible : Visibility.Collapsed;
+            st.Text = j.State switch
+            {
+                JobState.Queued => "Sırada" + (g.SizeBytes > 0 ? $" · {Ui.Size(g.SizeBytes)}" : ""),
+                JobState.Paused => $"Duraklatıldı · %{j.Fraction * 100:0}",
+                JobState.Done => $"{(j.Verify ? "Doğrulandı" : "Tamamlandı")} · {j.Finished:HH:mm}",
+                JobState.Failed => "Başarısız: " + j.Error,
+                _ => "",
+            };
+            if (j.State == JobState.Failed) st.Foreground = Ui.FindBrush("Danger");
+        }
+    }
+
+    private sealed class FriendsPageContext
+    {
+        public MainWindow Owner;
+        public TextBlock summary;
+        public StackPanel list;
+        public StackPanel invitesBox;
+        public TextBox box;
+        public StackPanel results;
+        public StackPanel reqBox;
+        public DispatcherTimer debounce;
+        public int searchSeq;
+
+        // Debounced live search
+        internal async void RunSearchAsync(object? sender, EventArgs e)
+        {
+            debounce.Stop();
+            var q = box.Text.Trim();
+            int seq = ++searchSeq;
+            results.Children.Clear();
+            if (q.Length < 2) return;
+            var loading = Ui.Spinner(20, "Accent");
+            loading.HorizontalAlignment = HorizontalAlignment.Left;
+            loading.Margin = new Thickness(6, 8, 0, 4);
+            results.Children.Add(loading);
+            try
+            {
+                var r = await Owner.api.Get("users_search", "&q=" + Uri.EscapeDataString(q));
+                if (seq != searchSeq) return; // a newer search has superseded this one
+                results.Children.Clear();
+                var users = r["users"] as JsonArray ?? new JsonArray();
+                if (users.Count == 0) { results.Children.Add(Ui.CreateText("Bu adla bir oyuncu bulunamadı.", 12.5, "Muted", null, new Thickness(4, 8, 0, 4))); }
+                foreach (var u in users) if (u != null) results.Children.Add(Owner.SearchRow(u));
+            }
+            catch (Exception ex) { if (seq == searchSeq) { results.Children.Clear(); results.Children.Add(Ui.CreateText(ex.Message, 12.5, "Danger", null, new Thickness(4, 8, 0, 4))); } }
+        }
+
+        internal void OnSearchTextChanged(object sender, TextChangedEventArgs e) { debounce.Stop(); debounce.Start(); }
+
+        internal async void OnSearchKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter) return;
+            var q = box.Text.Trim();
+            if (q.Length < 3) return;
+            if (await Owner.SendRequest(q)) box.Clear();
+        }
+
+        internal void RefreshFriends()
+        {
+            list.Children.Clear(); invitesBox.Children.Clear(); reqBox.Children.Clear();
+            var friendsData = Owner.friendsData;
+            if (friendsData == null)
+            {
+                // Skeleton until the first response lands
+                for (int i = 0; i < 5; i++)
+                {
+                    var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
+                    row.Children.Add(new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(22), Background = Ui.Shimmer });
+                    var k = new StackPanel { Margin = new Thickness(14, 4, 0, 0) };
+                    k.Children.Add(Ui.Skeleton(140, 14, 5));
+                    k.Children.Add(Ui.Skeleton(90, 11, 4, new Thickness(0, 8, 0, 0)));
+                    row.Children.Add(k);
+                    list.Children.Add(row);
+                }
+                return;
+            }
+            var f = friendsData["friends"] as JsonArray ?? new JsonArray();
+            var friends = f.Cast<JsonNode>().Where(u => u != null).ToList();
+            var inc = friendsData["incoming"] as JsonArray ?? new JsonArray();
+            var incoming = inc.Cast<JsonNode>().Where(u => u != null).ToList();
+            var og = friendsData["outgoing"] as JsonArray ?? new JsonArray();
+            var outgoing = og.Cast<JsonNode>().Where(u => u != null).ToList();
+            var online = friends.Where(u => u["online"]?.ToString() == "true").ToList();
+            var offline = friends.Except(online).ToList();
+            summary.Text = friends.Count == 0 ? "Henüz arkadaşın yok." : $"{friends.Count} arkadaş · {online.Count} çevrimiçi";
+
+            if (friends.Count == 0) list.Children.Add(Owner.EmptyState("\uE716", "Birlikte oynamak daha korkutucu", "Arkadaşlarını takma adlarıyla ekle; oyundaki lobiden davet gönderebilir, davetleri buradan kabul edebilirsin."));
+            if (online.Count > 0)
+            {
+                list.Children.Add(Ui.Overline($"Çevrimiçi — {online.Count}"));
+                foreach (var u in online) list.Children.Add(Owner.FriendRow(u));
+            }
+            if (offline.Count > 0)
+            {
+                list.Children.Add(Ui.Overline($"Çevrimdışı — {offline.Count}", new Thickness(0, 18, 0, 10)));
+                foreach (var u in offline) list.Children.Add(Owner.FriendRow(u));
+            }
+            if (Owner.invitesData.Count > 0)
+            {
+                var group = new StackPanel();
+                group.Children.Add(Ui.CreateText("Oyun davetleri", 16, "Text", FontWeights.SemiBold, new Thickness(0, 0, 0, 12)));
+                foreach (var it in Owner.invitesData) if (it != null) group.Children.Add(Owner.InviteRow(it));
+                var card = Ui.Card(group, new Thickness(20), new Thickness(0, 0, 0, 16), 16);
+                card.BorderBrush = Ui.Hex("#5AE5484D");
+                card.Background = new LinearGradientBrush(Color.FromArgb(48, 229, 72, 77), Color.FromRgb(21, 21, 26), 90);
+                invitesBox.Children.Add(card);
+            }
+            if (incoming.Count > 0 || outgoing.Count > 0)
+            {
+                var g = new StackPanel();
+                if (incoming.Count > 0)
+                {
+                    g.Children.Add(Ui.CreateText($"Gelen istekler ({incoming.Count})", 16, "Text", FontWeights.SemiBold, new Thickness(0, 0, 0, 12)));
+                    foreach (var u in incoming) g.Children.Add(Owner.RequestRow(u, incoming: true));
+                }
+                if (outgoing.Count > 0)
+                {
+                    g.Children.Add(Ui.CreateText("Gönderilen istekler", 14, "Muted", FontWeights.SemiBold, new Thickness(0, incoming.Count > 0 ? 14 : 0, 0, 10)));
+                    foreach (var u in outgoing) g.Children.Add(Owner.RequestRow(u, incoming: false));
+                }
+                reqBox.Children.Add(Ui.Card(g, new Thickness(20), new Thickness(0, 0, 0, 16), 16));
+            }
+        }
+    }
+
+    private sealed partial class FriendRow2
+    {
+        public MainWindow Owner;
+        public string name;
+        public string id;
+        public Border row;
+        public Button more;
+
+        // Hover action reveal
+        internal void OnRowMouseEnter(object sender, MouseEventArgs e) { row.Background = Ui.FindBrush("Panel"); Ui.To(more, UIElement.OpacityProperty, 1, 150); }
+
+        internal void OnRowMouseLeave(object sender, MouseEventArgs e) { row.Background = Brushes.Transparent; Ui.To(more, UIElement.OpacityProperty, 0, 200); }
+
+        internal void OnMoreClicked(object sender, RoutedEventArgs e) { var m = BuildContextMenu(); m.PlacementTarget = more; m.Placement = PlacementMode.Bottom; m.IsOpen = true; }
+
+        private ContextMenu BuildContextMenu()
+        {
+            var menu = new ContextMenu();
+            var item = new MenuItem { Header = "Arkadaşlıktan çıkar", Icon = new TextBlock { Text = "\uE74D", FontFamily = Ui.IconFont } };
+            item.Click += RemoveFriendClick;
+            menu.Items.Add(item);
+            return menu;
+        }
     }
 }

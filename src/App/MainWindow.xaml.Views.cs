@@ -57,6 +57,11 @@ public partial class MainWindow : Window
             stage.Children.Add(new Border { Background = new LinearGradientBrush(Color.FromArgb(0, 0, 0, 0), Color.FromArgb(176, 12, 12, 15), 90) });
             // metin bloğu
             var content = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(48, 0, 40, 44), MaxWidth = 560 };
+            var heroTitle = Ui.DisplayText("", 56);
+            var heroTag = Ui.CreateText("", 16, null, null, new Thickness(0, 6, 0, 0), true);
+            heroTag.Foreground = Ui.Hex("#E6FFFFFF");
+            content.Children.Add(heroTitle);
+            content.Children.Add(heroTag);
             stage.Children.Add(content);
             for (int z = 3; z < stage.Children.Count; z++) Panel.SetZIndex(stage.Children[z], 10);
             root.Children.Add(stage);
@@ -68,6 +73,7 @@ public partial class MainWindow : Window
             var thumbs = new List<(Border box, Border bar)>();
             int index = -1; bool useA = true;
             var heroUpdaters = new List<Action>();
+            heroUpdaters.Add(() => { heroTitle.Text = items[index].Title.ToUpper(Ui.Culture); heroTag.Text = items[index].Tagline; });
 
             void ApplySlide(int i, bool animate)
             {
@@ -83,7 +89,7 @@ public partial class MainWindow : Window
                 _ = ImageCache.Get(g.Cover, 200).ContinueWith(t => Dispatcher.Invoke(() => { if (t.Result != null) glow.Background = Ui.TintBrush(Ui.ExtractHex(t.Result), "121214", t.Result); }));
                 // görsel çapraz geçiş + ken-burns
                 var front = useA ? imgA : imgB; var back = useA ? imgB : imgA; useA = !useA;
-                _ = SetHeroImage(front, back, g.Slider, ph);
+                _ = SetHeroImage(front, back, g.Hero, ph);
                 for (int n = 0; n < thumbs.Count; n++) { bool act = n == i; YMain.To(thumbs[n].box, Border.BackgroundProperty, act ? Ui.FindBrush("Panel2") : Brushes.Transparent, 220); thumbs[n].bar.Width = act ? 44 : 0; }
                 heroTimer?.Stop(); heroTimer = new DispatcherTimer { Interval = HeroInterval };
                 heroTimer.Tick += (_, _) => ApplySlide((index + 1) % items.Count, true);
@@ -113,7 +119,7 @@ public partial class MainWindow : Window
                 thumbs.Add((box, bar));
                 strip.Children.Add(box);
             }
-            stage.MouseLeftButtonUp += (_, _) => ShowGame(items[index >= 0 ? index : 0]);
+            stage.MouseLeftButtonUp += (_, _) => GoGame(items[index >= 0 ? index : 0].Slug);
             ApplySlide(0, false);
             if (items.Count > 1) { heroTimer?.Stop(); heroTimer = new DispatcherTimer { Interval = HeroInterval }; heroTimer.Tick += (_, _) => ApplySlide((index + 1) % items.Count, true); heroTimer.Start(); }
             return root;
@@ -199,7 +205,7 @@ public partial class MainWindow : Window
             return col;
         }
 
-        FrameworkElement EmptyState(string glyph, string title, string text, string? button, Action? click)
+        FrameworkElement EmptyState(string glyph, string title, string text, string? button = null, Action? click = null)
         {
             var col = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 70, 0, 70), MaxWidth = 420 };
             var ico = new Border { Width = 84, Height = 84, CornerRadius = new CornerRadius(42), Background = Ui.FindBrush("Panel2"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Center };

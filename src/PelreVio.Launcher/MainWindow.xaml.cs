@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             if (MessageBox.Show(Owner, $"{name} arkadaş listenden çıkarılsın mı?", "Arkadaşlıktan çıkar", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             try
             {
-                await Owner.api.Post("friend_remove", new { friendDiscordId = id });
+                await Owner.api.Post("friend_remove", new IdPayload<string>(id));
                 Owner.Toast("Arkadaşlıktan çıkarıldı", name, "info");
             }
             catch (Exception exc) { Owner.Toast("İşlem başarısız", exc.Message, "error"); }
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             string icon = installed ? "\uE768" : "\uE896";
             string text = installed ? "Oyna" : "Yükle";
             var act = Main.ActFor(Game);
-            bool blocked = act is GameAct.Soon or GameAct.Running or GameAct.Busy;
+            bool blocked = act is GameAct.Soon or GameAct.Playing or GameAct.Busy;
             CreateMenuItem(icon, text, RunPrimaryAction, !blocked, ref holder);
             CreateMenuItem("\uE719", "Mağaza sayfası", OpenStorePage, true, ref holder);
             holder.Menu.Items.Add(new Separator());

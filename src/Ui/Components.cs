@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 
@@ -319,6 +320,36 @@ public static class Ui
         card.MouseLeave += (_, _) => { To(st, ScaleTransform.ScaleXProperty, 1, 380); To(st, ScaleTransform.ScaleYProperty, 1, 380); To(lift, TranslateTransform.YProperty, 0, 260); };
     }
 
+    /// <summary>Görselin ortalama rengi ("#RRGGBB") — vitrin parıltısı kapaktan renk alır.</summary>
+    public static string ExtractHex(BitmapSource src)
+    {
+        var bmp = new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0);
+        var px = new byte[bmp.PixelWidth * bmp.PixelHeight * 4];
+        bmp.CopyPixels(px, bmp.PixelWidth * 4, 0);
+        long b = 0, g = 0, r = 0, n = Math.Max(1, px.Length / 4);
+        for (int i = 0; i < px.Length; i += 4) { b += px[i]; g += px[i + 1]; r += px[i + 2]; }
+        return $"#{r / n:X2}{g / n:X2}{b / n:X2}";
+    }
+
+    /// <summary>Renkten taban rengine (ör. "121214") sönen parıltı fırçası; görsel yoksa düz taban rengi.</summary>
+    public static Brush TintBrush(string hex, string baseHex, ImageSource? source)
+    {
+        static Color C(string h) => (Color)ColorConverter.ConvertFromString(h.StartsWith('#') ? h : "#" + h);
+        var bg = C(baseHex);
+        if (source == null) return new SolidColorBrush(bg);
+        var tint = C(hex);
+        return new RadialGradientBrush
+        {
+            GradientOrigin = new Point(0.2, 0.9), Center = new Point(0.2, 0.9), RadiusX = 0.9, RadiusY = 1.1,
+            GradientStops =
+            {
+                new GradientStop(tint, 0),
+                new GradientStop(Color.FromArgb(0x80, bg.R, bg.G, bg.B), 0.6),
+                new GradientStop(Color.FromArgb(0, bg.R, bg.G, bg.B), 1)
+            }
+        };
+    }
+
     public static DropShadowEffect Shadow(double blur = 30, double opacity = 0.45, double depth = 8)
         => new DropShadowEffect { BlurRadius = blur, ShadowDepth = depth, Direction = 270, Opacity = opacity, Color = Colors.Black };
 
@@ -384,5 +415,32 @@ public static class Ui
         if (t.TotalHours >= 1) return $"{(int)t.TotalHours} sa {t.Minutes} dk";
         if (t.TotalMinutes >= 1) return $"{t.Minutes} dk {t.Seconds} sn";
         return $"{t.Seconds} sn";
+    }
+}
+
+/// <summary>Sıralı animasyonlar: aynı öğedeki bir sonraki animasyon öncekinin bitişini bekler.</summary>
+public static class YMain
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<UIElement, Task> chains = new();
+
+    public static void Animate(UIElement target, DependencyProperty dp, double from, double to, int ms, IEasingFunction? ease, Action<object?>? done = null)
+    {
+        var prev = chains.TryGetValue(target, out var t) ? t : Task.CompletedTask;
+        var finished = new TaskCompletionSource();
+        chains.AddOrUpdate(target, finished.Task);
+        prev.ContinueWith(_ =>
+        {
+            var a = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(ms)) { EasingFunction = ease ?? Ui.EaseOut };
+            a.Completed += (clock, _) => { done?.Invoke(clock); finished.TrySetResult(); };
+            target.BeginAnimation(dp, a);
+        }, TaskScheduler.FromCurrentSynchronizationContext());
+    }
+
+    /// <summary>Fırçayı renk geçişiyle değiştirir.</summary>
+    public static void To(DependencyObject target, DependencyProperty dp, Brush to, int ms)
+    {
+        var brush = new SolidColorBrush((target.GetValue(dp) as SolidColorBrush)?.Color ?? Colors.Transparent);
+        target.SetValue(dp, brush);
+        brush.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation((to as SolidColorBrush)?.Color ?? Colors.Transparent, TimeSpan.FromMilliseconds(ms)) { EasingFunction = Ui.EaseOut });
     }
 }

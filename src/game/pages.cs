@@ -115,6 +115,8 @@ public partial class MainWindow
 	}
 
 	// ================= Oyun eylemleri =================
+	private enum GameAct { Claim, Soon, Install, Resume, Update, Play, Playing, Busy }
+
 	private GameAct ActFor(Game g)
 	{
 		if (running.TryGetValue(g.Slug, out var proc) && !proc.HasExited) return GameAct.Playing;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -298,5 +299,62 @@ public partial class MainWindow
 
         pageDownloadHook = list.OnJobChanged;
         SetPage(Ui.PageScroller(wrap));
+    }
+
+    private sealed class DownloadListBuilder
+    {
+        public MainWindow Owner;
+        public Button clear;
+        public StackPanel body;
+        public Dictionary<DownloadJob, Action> rows;
+        public string signature;
+
+        internal void ClearFinishedDownloads()
+        {
+            Owner.downloadManager.ClearFinished();
+            Owner.ShowDownloads();
+        }
+
+        internal void RebuildList()
+        {
+            body.Children.Clear();
+            rows.Clear();
+            Owner.pageUpdaters.Clear();
+            var active = Owner.downloadManager.Running ?? Owner.downloadManager.Jobs.FirstOrDefault(j => j.State == JobState.Paused);
+            var queued = Owner.downloadManager.Jobs.Where(j => j.Active && j != active).ToList();
+            var done = Owner.downloadManager.Jobs.Where(j => !j.Active).OrderByDescending(j => j.Finished).ToList();
+            clear.Visibility = done.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            if (active == null && queued.Count == 0 && done.Count == 0)
+            {
+                body.Children.Add(Owner.EmptyState("\uE896", "İndirme yok",
+                    "Kütüphanendeki bir oyunu yüklediğinde ya da güncellediğinde ilerlemesini burada görürsün.",
+                    "Kütüphaneye git", () => Owner.Navigate("library", Owner.OpenLibrary)));
+                return;
+            }
+            if (active != null)
+            {
+                body.Children.Add(Ui.Overline(active.State == JobState.Running ? "Şimdi indiriliyor" : "Duraklatıldı"));
+                body.Children.Add(Owner.ActiveCard(active, rows));
+            }
+            if (queued.Count > 0)
+            {
+                body.Children.Add(Ui.Overline($"Sırada ({queued.Count})", new Thickness(0, 26, 0, 10)));
+                foreach (var j in queued) body.Children.Add(Owner.QueueRow(j, rows));
+            }
+            if (done.Count > 0)
+            {
+                body.Children.Add(Ui.Overline("Tamamlananlar", new Thickness(0, 26, 0, 10)));
+                foreach (var j in done) body.Children.Add(Owner.QueueRow(j, rows));
+            }
+        }
+
+        internal string BuildSignature() => string.Join("|", Owner.downloadManager.Jobs.Select(j => j.Game.Slug + j.State));
+
+        internal void OnJobChanged(DownloadJob j)
+        {
+            var s = BuildSignature();
+            if (s != signature) { signature = s; RebuildList(); }
+            else if (rows.TryGetValue(j, out var u)) u();
+        }
     }
 }

@@ -368,6 +368,8 @@ public partial class MainWindow : Window
         Root.Children.Add(windowButtons);
     }
 
+    struct ContextMenuHolder { public ContextMenu Menu; }
+
     static MenuItem CreateMenuItem(string glyph, string text, Action a, bool enabled, ref ContextMenuHolder holder)
     {
         var m = new MenuItem { Header = text, Icon = new TextBlock { Text = glyph, FontFamily = Ui.IconFont, FontSize = 14 }, IsEnabled = enabled };
