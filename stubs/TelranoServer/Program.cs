@@ -6,8 +6,8 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-var app = WebApplication.CreateBuilder(args).Build();
 string home = AppContext.BaseDirectory;
+var app = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = home }).Build();
 var catalog = (JsonNode.Parse(File.ReadAllText(Path.Combine(home, "data", "games.json"))) as JsonArray)!
     .Select(n => n!.AsObject()).ToDictionary(n => n["slug"]!.ToString(), StringComparer.OrdinalIgnoreCase);
 var state = new Telrano();
