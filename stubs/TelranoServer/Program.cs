@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 string home = AppContext.BaseDirectory;
 var app = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = home }).Build();
-var catalog = (JsonNode.Parse(File.ReadAllText(Path.Combine(home, "data", "games.json"))) as JsonArray)!
+var catalog = (JsonNode.Parse(File.ReadAllText(Path.Combine(home, "data", "games.json")), null, new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip }) as JsonArray)!
     .Select(n => n!.AsObject()).ToDictionary(n => n["slug"]!.ToString(), StringComparer.OrdinalIgnoreCase);
 var state = new Telrano();
 
