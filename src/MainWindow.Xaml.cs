@@ -332,18 +332,18 @@ public partial class MainWindow : Window
         if (text.Length > 0) body.Children.Add(Ui.CreateText(text, 12.5, "Muted", null, new Thickness(0, 3, 0, 0), true));
         row.Children.Add(body);
         var toast = new Border { Width = 360, Background = Ui.FindBrush("Panel2"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 10, 0, 0), Effect = Ui.Shadow(30, .5, 8), Child = row };
-        void Close() => ToastHost.Children.Remove(toast);
+        void Dismiss() => ToastHost.Children.Remove(toast);
         if (actions is { Length: > 0 })
         {
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
             foreach (var (label, action, primary) in actions)
-                buttons.Children.Add(Ui.Btn(label, primary ? "Btn.Small" : "Btn.SmallSecondary", null, () => { Close(); action(); }, new Thickness(0, 0, 8, 0)));
+                buttons.Children.Add(Ui.Btn(label, primary ? "Btn.Small" : "Btn.SmallSecondary", null, () => { Dismiss(); action(); }, new Thickness(0, 0, 8, 0)));
             body.Children.Add(buttons);
         }
         ToastHost.Children.Add(toast);
         Ui.FadeIn(toast, 12, 260);
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(actions is { Length: > 0 } ? 10 : 5) };
-        timer.Tick += (_, _) => { timer.Stop(); Close(); };
+        timer.Tick += (_, _) => { timer.Stop(); Dismiss(); };
         timer.Start();
     }
 
