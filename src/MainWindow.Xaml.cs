@@ -112,8 +112,7 @@ public partial class MainWindow : Window
         Ui.FadeIn(MainArea, 0, 300);
         UpdateUserUi();
         history.Clear();
-        try { await LoadStore(); }
-        catch { /* mağaza sayfası hatayı kendisi gösterir */ }
+        storeOrder.Clear(); // giriş ekranının listesi kütüphanesizdi: mağaza kütüphaneyle birlikte bir kez yüklensin
         await Navigate("store", ShowStore, false);
         friendTimer.Start();
         presenceTimer.Start();
