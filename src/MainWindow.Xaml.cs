@@ -151,7 +151,6 @@ public partial class MainWindow : Window
         owned.Clear();
         friendsData = null;
         invitesData = new JsonArray();
-        history.Clear();
         currentKey = "";
         FriendBadge.Visibility = Visibility.Collapsed;
         OnlineCount.Text = "";
