@@ -161,12 +161,12 @@ sealed partial class Telrano
             {
                 if (!MailRx().IsMatch(S("email"))) throw new Fail(400, "Geçerli bir e-posta adresi gir.");
                 CheckProfile(S("first_name"), S("last_name"), S("nickname"), null);
-                if (S("password").Length < 8) throw new Fail(400, "Şifre en az 8 karakter olmalı.");
+                if ((body["password"]?.ToString() ?? "").Length < 8) throw new Fail(400, "Şifre en az 8 karakter olmalı.");
                 if (S("accept_rules") != "1") throw new Fail(400, "Kullanım koşullarını kabul etmelisin.");
                 if (users.Any(u => string.Equals(u.Email, S("email"), StringComparison.OrdinalIgnoreCase)))
                     throw new Fail(400, "Bu e-posta adresiyle zaten bir hesap var.");
                 string salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                var user = new User { Id = nextId++, Email = S("email"), FirstName = S("first_name"), LastName = S("last_name"), Nickname = S("nickname"), Salt = salt, Hash = HashOf(S("password"), salt) };
+                var user = new User { Id = nextId++, Email = S("email"), FirstName = S("first_name"), LastName = S("last_name"), Nickname = S("nickname"), Salt = salt, Hash = HashOf(body["password"]?.ToString() ?? "", salt) };
                 users.Add(user);
                 return Session(user);
             }
