@@ -147,6 +147,7 @@ sealed partial class Telrano
         Func<string, JsonObject?> summary, Func<string, JsonObject?> detail, Func<JsonObject> launcher)
     {
         string S(string k) => body[k] is JsonValue v ? v.ToString().Trim() : "";
+        string Password() => body["password"]?.ToString() ?? "";
         User Me()
         {
             var u = tokens.TryGetValue(token, out var id) ? users.FirstOrDefault(x => x.Id == id) : null;
@@ -161,19 +162,19 @@ sealed partial class Telrano
             {
                 if (!MailRx().IsMatch(S("email"))) throw new Fail(400, "Geçerli bir e-posta adresi gir.");
                 CheckProfile(S("first_name"), S("last_name"), S("nickname"), null);
-                if ((body["password"]?.ToString() ?? "").Length < 8) throw new Fail(400, "Şifre en az 8 karakter olmalı.");
+                if (Password().Length < 8) throw new Fail(400, "Şifre en az 8 karakter olmalı.");
                 if (S("accept_rules") != "1") throw new Fail(400, "Kullanım koşullarını kabul etmelisin.");
                 if (users.Any(u => string.Equals(u.Email, S("email"), StringComparison.OrdinalIgnoreCase)))
                     throw new Fail(400, "Bu e-posta adresiyle zaten bir hesap var.");
                 string salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                var user = new User { Id = nextId++, Email = S("email"), FirstName = S("first_name"), LastName = S("last_name"), Nickname = S("nickname"), Salt = salt, Hash = HashOf(body["password"]?.ToString() ?? "", salt) };
+                var user = new User { Id = nextId++, Email = S("email"), FirstName = S("first_name"), LastName = S("last_name"), Nickname = S("nickname"), Salt = salt, Hash = HashOf(Password(), salt) };
                 users.Add(user);
                 return Session(user);
             }
             case "login":
             {
                 var user = users.FirstOrDefault(u => string.Equals(u.Email, S("username"), StringComparison.OrdinalIgnoreCase)) ?? ByNick(S("username"));
-                if (user == null || HashOf(body["password"]?.ToString() ?? "", user.Salt) != user.Hash)
+                if (user == null || HashOf(Password(), user.Salt) != user.Hash)
                     throw new Fail(401, "E-posta / takma ad ya da şifre hatalı.");
                 return Session(user);
             }
@@ -193,7 +194,7 @@ sealed partial class Telrano
             case "delete_account":
             {
                 var me = Me();
-                if (HashOf(body["password"]?.ToString() ?? "", me.Salt) != me.Hash) throw new Fail(400, "Şifre yanlış.");
+                if (HashOf(Password(), me.Salt) != me.Hash) throw new Fail(400, "Şifre yanlış.");
                 users.Remove(me);
                 foreach (var t in tokens.Where(t => t.Value == me.Id).Select(t => t.Key).ToList()) tokens.Remove(t);
                 friends.RemoveWhere(f => f.Item1 == me.Id || f.Item2 == me.Id);
