@@ -15,12 +15,18 @@ var state = new Telrano();
 string BaseOf(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
 string GameDir(string slug) => Path.Combine(home, "games", slug);
 
+// Oyunun klasöründeki dosyalar; sürümü ya da klasörü olmayan ("Yakında") oyunda null.
+List<string>? GameFiles(string slug) =>
+    catalog.TryGetValue(slug, out var g) && g["version"]!.ToString() != "" && Directory.Exists(GameDir(slug))
+        ? Directory.EnumerateFiles(GameDir(slug), "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal).ToList() : null;
+
 // Manifest, oyunun klasöründeki dosyalardan hesaplanır: yol, boyut, sha256.
 JsonObject? Manifest(string slug)
 {
-    if (!catalog.TryGetValue(slug, out var g) || g["version"]!.ToString() == "" || !Directory.Exists(GameDir(slug))) return null;
+    if (GameFiles(slug) is not { } paths) return null;
+    var g = catalog[slug];
     var files = new JsonArray();
-    foreach (var f in Directory.EnumerateFiles(GameDir(slug), "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+    foreach (var f in paths)
         files.Add(new JsonObject
         {
             ["path"] = Path.GetRelativePath(GameDir(slug), f).Replace('\\', '/'),
@@ -39,13 +45,14 @@ JsonObject Summary(string slug, bool detail, string origin)
     o["cover"] = $"/assets/{slug}/cover.png";
     o["hero"] = $"/assets/{slug}/hero.png";
     o["shots"] = new JsonArray($"/assets/{slug}/shot1.png", $"/assets/{slug}/shot2.png", $"/assets/{slug}/shot3.png");
-    var manifest = Manifest(slug);
-    o["size_bytes"] = (manifest?["files"] as JsonArray)?.Sum(f => f!["size"]!.GetValue<long>()) ?? 0;
+    // Boyut için dosyaların yalnızca uzunluğu okunur; özetleri manifest istenince hesaplanır.
+    var files = GameFiles(slug);
+    o["size_bytes"] = files?.Sum(f => new FileInfo(f).Length) ?? 0;
     if (!detail) return o;
     foreach (var k in new[] { "description", "requirements", "warning", "languages", "trailer", "features" })
         if (g[k] != null) o[k] = g[k]!.DeepClone();
-    o["manifest"] = manifest != null ? $"{origin}/files/{slug}/manifest.json" : "";
-    o["files_base"] = manifest != null ? $"{origin}/files/{slug}" : "";
+    o["manifest"] = files != null ? $"{origin}/files/{slug}/manifest.json" : "";
+    o["files_base"] = files != null ? $"{origin}/files/{slug}" : "";
     return o;
 }
 
