@@ -91,7 +91,10 @@ public sealed class Installer
         foreach (var f in files)
         {
             ct.ThrowIfCancellationRequested();
-            string target = Path.Combine(dir, f.path);
+            // Manifestteki yol kurulum klasörünün içinde kalmalı.
+            string target = Path.GetFullPath(Path.Combine(dir, f.path));
+            if (!target.StartsWith(Path.GetFullPath(dir) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new InvalidDataException($"{f.path} kurulum klasörünün dışını gösteriyor.");
             bool ok;
             if (verify)
             {
