@@ -280,7 +280,7 @@ public partial class MainWindow
 			if (installed == null || installed == "partial" || !string.IsNullOrEmpty(g.Version) && installed != g.Version)
 			{
 				await StartInstall(g, false, join ?? "");
-				Toast("Oyun hazırlanıyor", "İndirme bitince " + g.Title + " otomatik açılacak.", "info", []);
+				if (downloadManager.Find(g.Slug) != null) Toast("Oyun hazırlanıyor", "İndirme bitince " + g.Title + " otomatik açılacak.", "info", []);
 				return;
 			}
 			Launch(g, join);
