@@ -52,7 +52,7 @@ public static class ImageCache
             if (!File.Exists(file))
             {
                 byte[] bytes = await http.GetByteArrayAsync(url).ConfigureAwait(false);
-                string tmp = file + "." + Environment.ProcessId + ".tmp";
+                string tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";  // one per call: two widths of one picture can load at once
                 await File.WriteAllBytesAsync(tmp, bytes).ConfigureAwait(false);
                 File.Move(tmp, file, overwrite: true);
             }
