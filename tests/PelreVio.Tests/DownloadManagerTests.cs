@@ -60,9 +60,11 @@ public class DownloadManagerTests(TelranoFixture telrano)
     {
         Installer.Uninstall("vantablack");
         Installer.Uninstall("demir-hat");
+        var vantablack = await telrano.Detail("vantablack");
+        var demirHat = await telrano.Detail("demir-hat");
         var dm = new DownloadManager();
-        var running = dm.Enqueue(await telrano.Detail("vantablack"));
-        var queued = dm.Enqueue(await telrano.Detail("demir-hat"));
+        var running = dm.Enqueue(vantablack);
+        var queued = dm.Enqueue(demirHat);
         var gone = Next(h => dm.Changed += h, j => j == running && j.State == JobState.Canceled);
 
         dm.Cancel(queued);
