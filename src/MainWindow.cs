@@ -1,543 +1,706 @@
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
+using System.Windows.Shell;
 using System.Windows.Threading;
 
 namespace PelreVio;
 
-public partial class MainWindow
+public partial class MainWindow : Window
 {
-    private FrameworkElement ActiveCard(DownloadJob j, Dictionary<DownloadJob, Action> rows)
-    {
-        var card = new CardContext();
-        card.Job = j;
-        card.Owner = this;
-        card.Game = card.Job.Game;
-        var outer = new Border { Background = Ui.FindBrush("Panel"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(18), ClipToBounds = true };
-        var layers = new Grid();
-        card.ThumbnailBorder = new Border { CornerRadius = new CornerRadius(18), Opacity = 0.2 };
-        ImageCache.Get(card.Game.Hero, 800).ContinueWith(card.ApplyThumbnail, TaskScheduler.FromCurrentSynchronizationContext());
-        layers.Children.Add(card.ThumbnailBorder);
-        layers.Children.Add(new Border { CornerRadius = new CornerRadius(18), Background = new LinearGradientBrush(Color.FromArgb(64, 21, 21, 26), Color.FromArgb(245, 21, 21, 26), 0) });
-        var content = new Grid { Margin = new Thickness(24) };
-        content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(260) });
-        content.ColumnDefinitions.Add(new ColumnDefinition());
-        var cover = Ui.Picture(card.Game.Cover, 12, 560, Stretch.UniformToFill);
-        cover.Height = 146;
-        cover.VerticalAlignment = VerticalAlignment.Top;
-        content.Children.Add(cover);
-        var info = new StackPanel { Margin = new Thickness(26, 2, 0, 0) };
-        Grid.SetColumn(info, 1);
-        var header = new DockPanel();
-        card.ControlPanel = new StackPanel { Orientation = Orientation.Horizontal };
-        DockPanel.SetDock(card.ControlPanel, Dock.Right);
-        header.Children.Add(card.ControlPanel);
-        var titles = new StackPanel();
-        titles.Children.Add(Ui.CreateText(card.Game.Title, 22, "Text", FontWeights.SemiBold, null, false));
-        card.state = Ui.CreateText("", 13, "Muted", null, new Thickness(0, 4, 0, 0), false);
-        titles.Children.Add(card.state);
-        header.Children.Add(titles);
-        info.Children.Add(header);
-        card.bar = new ProgressBar { Maximum = 1, Height = 8, Margin = new Thickness(0, 22, 0, 0) };
-        info.Children.Add(card.bar);
-        var stats = new UniformGrid4();
-        card.SizeCell = Stat("İndirilen");
-        card.SpeedCell = Stat("Hız");
-        card.EtaCell = Stat("Kalan süre");
-        card.PercentCell = Stat("İlerleme");
-        foreach (var stat in new[] { card.SizeCell, card.SpeedCell, card.EtaCell, card.PercentCell })
-            stats.Grid.Children.Add(stat.Item1);
-        info.Children.Add(stats.Grid);
-        card.file = Ui.CreateText("", 11.5, "Subtle", null, new Thickness(0, 12, 0, 0), false);
-        info.Children.Add(card.file);
-        content.Children.Add(info);
-        layers.Children.Add(content);
-        outer.Child = layers;
-        card.lastCtl = "";
-        card.Refresh();
-        rows[card.Job] = card.Refresh;
-        return outer;
-    }
+    private bool registerMode;
+    private bool libInstalledOnly;
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private DispatcherTimer? heroTimer;
+    private const double CardW = 288;
+    private string? pendingLink;
+    private readonly bool testMode;
+    private Action<DownloadJob>? pageDownloadHook;
+    private Action? pageSocialHook;
+    private JsonObject? friendsData;
+    private bool socialBusy;
 
-    private static (FrameworkElement, TextBlock) Stat(string label)
-    {
-        var panel = new StackPanel();
-        panel.Children.Add(Ui.CreateText(label.ToUpper(Ui.Culture), 10.5, "Subtle", FontWeights.Bold, null, false));
-        var value = Ui.CreateText("—", 16, "Text", FontWeights.SemiBold, new Thickness(0, 4, 0, 0), false);
-        panel.Children.Add(value);
-        return (panel, value);
-    }
+    [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
+    private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
 
-    private FrameworkElement QueueRow(DownloadJob j, Dictionary<DownloadJob, Action> rows)
+    private readonly Api api = new();
+    private readonly DownloadManager downloadManager = new();
+    private readonly List<Game> storeOrder = new();
+    private readonly Dictionary<string, Game> games = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> owned = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Process> running = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<Action> pageUpdaters = new();
+    private string currentKey = "";
+    private Func<Task>? currentShow;
+    private readonly Stack<(string key, Func<Task> show)> history = new();
+    private JsonArray invitesData = new();
+    private readonly DispatcherTimer friendTimer = new() { Interval = TimeSpan.FromSeconds(20) };
+    private readonly DispatcherTimer presenceTimer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private readonly TaskCompletionSource bootDone = new();
+    private string? updateUrl;
+
+    private static string AppVersion => typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    public MainWindow(string? link, bool testMode)
     {
-        var row = new DownloadCard();
-        row.Owner = this;
-        row.Job = j;
-        row.Game = row.Job.Game;
-        var outer = new Border { Background = Ui.FindBrush("Panel"), BorderBrush = Ui.FindBrush("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 10) };
-        var dock = new DockPanel();
-        var cover = Ui.Picture(row.Game.Cover, 8, 260, Stretch.UniformToFill);
-        cover.Width = 112;
-        cover.Height = 63;
-        dock.Children.Add(cover);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        DockPanel.SetDock(actions, Dock.Right);
-        dock.Children.Add(actions);
-        var info = new StackPanel { Margin = new Thickness(16, 0, 16, 0), VerticalAlignment = VerticalAlignment.Center };
-        info.Children.Add(Ui.CreateText(row.Game.Title, 15, "Text", FontWeights.SemiBold, null, false));
-        row.st = Ui.CreateText("", 12.5, "Muted", null, new Thickness(0, 3, 0, 0), false);
-        info.Children.Add(row.st);
-        row.bar = new ProgressBar { Maximum = 1, Height = 4, Margin = new Thickness(0, 8, 0, 0), MaxWidth = 420, HorizontalAlignment = HorizontalAlignment.Left, Width = 420 };
-        info.Children.Add(row.bar);
-        dock.Children.Add(info);
-        outer.Child = dock;
-        switch (row.Job.State)
+        this.testMode = testMode;
+        pendingLink = link;
+        InitializeComponent();
+        Title = "PelreVio";
+        Width = 1180;
+        Height = 700;
+        MinWidth = 900;
+        MinHeight = 600;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Background = Ui.FindBrush("Bg");
+        Root.Background = Ui.FindBrush("Bg");
+        WindowChrome.SetWindowChrome(this, new WindowChrome { CaptionHeight = 46, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0), CornerRadius = new CornerRadius(0) });
+        // Başlık şeridine giren düğmeler sürüklemeye değil tıklamaya gitsin.
+        foreach (var el in new[] { (UIElement)MaxBtn.Parent, BackBtn, SearchBox, NavStore })
+            WindowChrome.SetIsHitTestVisibleInChrome(el, true);
+        SourceInitialized += (_, _) =>
         {
-            case JobState.Queued:
-                actions.Children.Add(Ui.Btn("Şimdi başlat", "Btn.SmallSecondary", "\uE74A", row.StartNow, new Thickness(0, 0, 8, 0)));
-                actions.Children.Add(Ui.Btn("Duraklat", "Btn.SmallSecondary", "\uE769", row.PauseJob, new Thickness(0, 0, 8, 0)));
-                actions.Children.Add(Ui.IconBtn("\uE711", "Sıradan çıkar", row.CancelJob, 32));
-                break;
-            case JobState.Paused:
-                actions.Children.Add(Ui.Btn("Devam et", "Btn.SmallSecondary", "\uE768", row.ResumeJob, new Thickness(0, 0, 8, 0)));
-                actions.Children.Add(Ui.IconBtn("\uE711", "İptal", row.CancelJob, 32));
-                break;
-            case JobState.Done:
-                actions.Children.Add(Ui.Btn("Oyna", "Btn.Small", "\uE768", row.OpenGame, null));
-                break;
-            case JobState.Failed:
-                actions.Children.Add(Ui.Btn("Tekrar dene", "Btn.Small", "\uE72C", row.ResumeJob, null));
-                break;
+            int dark = 1; // koyu pencere çerçevesi
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 20, ref dark, sizeof(int));
+        };
+        BootSpin.Content = Ui.Spinner(36);
+        AuthBtnSpin.Content = Ui.Spinner(20, "Text");
+        BackBtn.Visibility = Visibility.Collapsed;
+        downloadManager.Changed += OnDownloadChanged;
+        downloadManager.Completed += OnDownloadCompleted;
+        downloadManager.Failed += j => Toast(j.Game.Title + " indirilemedi", j.Error ?? "", "error");
+        friendTimer.Tick += (_, _) => _ = RefreshSocial();
+        presenceTimer.Tick += (_, _) => _ = SendPresence();
+        Loaded += async (_, _) => await Boot();
+    }
+
+    // ---------------- Açılış ----------------
+    private async Task Boot()
+    {
+        try
+        {
+            if (await api.Resume()) await EnterMain();
+            else ShowAuth();
         }
-        row.UpdateCard();
-        rows[row.Job] = row.UpdateCard;
-        return outer;
+        catch (Exception ex)
+        {
+            ShowAuth();
+            AuthError(ex.Message);
+        }
+        finally { bootDone.TrySetResult(); }
     }
 
-    private void ShowFriends()
+    private async Task EnterMain()
     {
-        var page = new FriendsPageContext();
-        page.Owner = this;
-        var root = new Grid { Margin = new Thickness(28, 0, 28, 48) };
-        root.ColumnDefinitions.Add(new ColumnDefinition());
-        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
-        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(380) });
-        var left = new StackPanel();
-        left.Children.Add(Ui.Heading("Arkadaşlar", 30, new Thickness(0, 6, 0, 2)));
-        page.summary = Ui.CreateText("", 13, "Muted", null, new Thickness(0, 0, 0, 22), false);
-        left.Children.Add(page.summary);
-        page.list = new StackPanel();
-        left.Children.Add(page.list);
-        root.Children.Add(left);
-        var right = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
-        Grid.SetColumn(right, 2);
-        root.Children.Add(right);
-        page.invitesBox = new StackPanel();
-        right.Children.Add(page.invitesBox);
-        var addPanel = new StackPanel();
-        addPanel.Children.Add(Ui.CreateText("Arkadaş ekle", 16, "Text", FontWeights.SemiBold, new Thickness(0, 0, 0, 4), false));
-        addPanel.Children.Add(Ui.CreateText("Takma adını ara ve istek gönder.", 12.5, "Muted", null, new Thickness(0, 0, 0, 14), false));
-        page.box = new TextBox { Style = Ui.FindStyle("Search"), Tag = "Takma ad ara…", Height = 42 };
-        addPanel.Children.Add(page.box);
-        page.results = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        addPanel.Children.Add(page.results);
-        right.Children.Add(Ui.Card(addPanel, new Thickness(20), new Thickness(0, 0, 0, 16), 16));
-        page.reqBox = new StackPanel();
-        right.Children.Add(page.reqBox);
-        page.debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(320) };
-        page.searchSeq = 0;
-        page.debounce.Tick += page.RunSearchAsync;
-        page.box.TextChanged += page.OnSearchTextChanged;
-        page.box.KeyDown += page.OnSearchKeyDown;
-        page.RefreshFriends();
-        pageSocialHook = page.RefreshFriends;
-        SetPage(Ui.PageScroller(root));
-        if (friendsData == null)
+        HideOverlay(BootArea);
+        AuthArea.Visibility = Visibility.Collapsed;
+        MainArea.Visibility = Visibility.Visible;
+        Ui.FadeIn(MainArea, 0, 300);
+        UpdateUserUi();
+        history.Clear();
+        storeOrder.Clear(); // giriş ekranının listesi kütüphanesizdi: mağaza kütüphaneyle birlikte bir kez yüklensin
+        await Navigate("store", ShowStore, false);
+        friendTimer.Start();
+        presenceTimer.Start();
+        _ = RefreshSocial();
+        _ = SendPresence();
+        _ = CheckLauncherUpdate(false);
+        if (pendingLink != null)
         {
-            _ = RefreshSocial();
+            string link = pendingLink;
+            pendingLink = null;
+            HandleLink(link);
         }
     }
 
-    private string StatusText(JsonNode u)
+    private void HideOverlay(FrameworkElement overlay) => overlay.Visibility = Visibility.Collapsed;
+
+    private void UpdateUserUi()
     {
-        if (u["online"]?.ToString() != "true")
-        {
-            return "Çevrimdışı";
-        }
-        string status = u["status"]?.ToString() ?? "online";
-        string slug = u["game"]?.ToString() ?? "";
-        string title = slug.Length > 0 ? GameTitle(slug) : "";
-        switch (status)
-        {
-            case "lobby" when title.Length > 0:
-                return title + " lobisinde";
-            case "ingame" when title.Length > 0:
-                return title + " oynuyor";
-        }
-        return title.Length > 0 ? title + " oynuyor" : "Çevrimiçi";
+        UserName.Text = api.Nickname;
+        AvatarHost.Content = Ui.Avatar(api.Nickname, 32, "online");
+        UpdateRunningState();
     }
 
-    private FrameworkElement FriendRow(JsonNode u)
+    private void UpdateRunningState()
     {
-        var friend = new FriendRow2();
-        friend.Owner = this;
-        friend.name = u["nickname"]?.ToString() ?? u["username"]?.ToString() ?? "";
-        friend.id = u["id"]?.ToString() ?? "";
-        bool online = u["online"]?.ToString() == "true";
-        string presence = online ? u["status"]?.ToString() ?? "online" : "offline";
-        friend.row = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 10, 10, 10), Margin = new Thickness(0, 0, 0, 4), Background = Brushes.Transparent };
-        var dock = new DockPanel();
-        var avatar = Ui.Avatar(friend.name, 44, presence);
-        if (!online)
-        {
-            avatar.Opacity = 0.55;
-        }
-        dock.Children.Add(avatar);
-        friend.more = Ui.IconBtn("\uE712", "Seçenekler", () => { }, 34);
-        friend.more.Opacity = 0;
-        DockPanel.SetDock(friend.more, Dock.Right);
-        dock.Children.Add(friend.more);
-        var info = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        info.Children.Add(Ui.CreateText(friend.name, 15, online ? "Text" : "Muted", FontWeights.SemiBold, null, false));
-        string statusText = StatusText(u);
-        bool playing = online && statusText != "Çevrimiçi";
-        var statusLine = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 0) };
-        if (playing)
-        {
-            statusLine.Children.Add(Ui.Icon("\uE7FC", 12, "Ok", new Thickness(0, 0, 6, 0)));
-        }
-        statusLine.Children.Add(Ui.CreateText(statusText, 12.5, playing ? "Ok" : online ? "Muted" : "Subtle", null, null, false));
-        info.Children.Add(statusLine);
-        dock.Children.Add(info);
-        friend.row.Child = dock;
-        friend.row.MouseEnter += friend.OnRowMouseEnter;
-        friend.row.MouseLeave += friend.OnRowMouseLeave;
-        friend.more.Click += friend.OnMoreClicked;
-        friend.row.MouseRightButtonUp += friend.OnRowRightClick;
-        return friend.row;
+        var playing = running.Where(p => !p.Value.HasExited).Select(p => GameTitle(p.Key)).FirstOrDefault();
+        UserState.Text = playing != null ? playing + " oynuyor" : "Çevrimiçi";
     }
 
-    private FrameworkElement InviteRow(JsonNode inv)
+    private async Task Logout()
     {
-        string from = inv["from_name"]?.ToString() ?? "";
-        string gameTitle = inv["game_title"]?.ToString();
-        string game = gameTitle != null && gameTitle.Length > 0 ? gameTitle : GameTitle(inv["game_slug"]?.ToString() ?? "");
-        var outer = new Border { Background = Ui.Hex("#1AFFFFFF"), CornerRadius = new CornerRadius(12), Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 10) };
-        var panel = new StackPanel();
-        var top = new DockPanel();
-        top.Children.Add(Ui.Avatar(from, 38, "lobby"));
-        var text = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(Ui.CreateText(from, 14, "Text", FontWeights.SemiBold, null, false));
-        text.Children.Add(Ui.CreateText("seni " + game + " lobisine çağırıyor", 12.5, "Muted", null, null, true));
-        top.Children.Add(text);
-        panel.Children.Add(top);
-        var buttons = new Grid { Margin = new Thickness(0, 12, 0, 0) };
-        buttons.ColumnDefinitions.Add(new ColumnDefinition());
-        buttons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
-        buttons.ColumnDefinitions.Add(new ColumnDefinition());
-        var join = Ui.Btn("Katıl", "Btn.Small", "\uE768", () => AcceptInvite(inv), null);
-        var decline = Ui.Btn("Reddet", "Btn.SmallSecondary", null, () => DeclineInvite(inv), null);
-        Grid.SetColumn(decline, 2);
-        buttons.Children.Add(join);
-        buttons.Children.Add(decline);
-        panel.Children.Add(buttons);
-        outer.Child = panel;
-        return outer;
+        friendTimer.Stop();
+        presenceTimer.Stop();
+        heroTimer?.Stop();
+        await api.Logout();
+        owned.Clear();
+        friendsData = null;
+        invitesData = new JsonArray();
+        currentKey = "";
+        FriendBadge.Visibility = Visibility.Collapsed;
+        OnlineCount.Text = "";
+        ShowAuth();
     }
 
-    private FrameworkElement RequestRow(JsonNode u, bool incoming)
+    // ---------------- Gezinme ----------------
+    private async Task Navigate(string key, Func<Task> show, bool remember = true)
     {
-        string name = u["nickname"]?.ToString() ?? u["username"]?.ToString() ?? "";
-        string id = u["id"]?.ToString() ?? "";
-        var dock = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-        dock.Children.Add(Ui.Avatar(name, 36, null));
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        DockPanel.SetDock(actions, Dock.Right);
-        if (incoming)
+        if (remember && currentShow != null && currentKey != key) history.Push((currentKey, currentShow));
+        currentKey = key;
+        currentShow = show;
+        // Eski sayfanın güncelleyicileri ve kancaları yeni sayfaya taşınmaz.
+        pageUpdaters.Clear();
+        pageDownloadHook = null;
+        pageSocialHook = null;
+        heroTimer?.Stop();
+        SearchPopup.IsOpen = false;
+        BackBtn.Visibility = history.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        NavStore.IsChecked = key == "store";
+        NavLibrary.IsChecked = key == "library";
+        NavDownloads.IsChecked = key == "downloads";
+        NavFriends.IsChecked = key == "friends";
+        NavSettings.IsChecked = key == "settings";
+        await show();
+    }
+
+    private void SetPage(FrameworkElement page)
+    {
+        PageHost.Children.Clear();
+        PageHost.Children.Add(page);
+        Ui.FadeIn(page, 10, 260);
+    }
+
+    private Task GoGame(string slug) => Navigate("game:" + slug, () => ShowGame(slug));
+
+    private Task OpenLibrary() => ShowLibrary();
+
+    private Task OpenDownloads()
+    {
+        ShowDownloads();
+        return Task.CompletedTask;
+    }
+
+    private Task OpenFriends()
+    {
+        ShowFriends();
+        return Task.CompletedTask;
+    }
+
+    private Task OpenSettings()
+    {
+        ShowSettings();
+        return Task.CompletedTask;
+    }
+
+    private void OnBack(object sender, RoutedEventArgs e)
+    {
+        if (history.Count == 0) return;
+        var (key, show) = history.Pop();
+        _ = Navigate(key, show, false);
+    }
+
+    private void OnNav(object sender, RoutedEventArgs e)
+    {
+        if (sender == NavStore) _ = Navigate("store", ShowStore);
+        else if (sender == NavLibrary) _ = Navigate("library", OpenLibrary);
+        else if (sender == NavDownloads) _ = Navigate("downloads", OpenDownloads);
+        else if (sender == NavFriends) _ = Navigate("friends", OpenFriends);
+        else if (sender == NavSettings) _ = Navigate("settings", OpenSettings);
+    }
+
+    private void OnMiniDl(object sender, RoutedEventArgs e) => _ = Navigate("downloads", OpenDownloads);
+
+    // ---------------- Veri ----------------
+    private async Task LoadStore()
+    {
+        var r = await api.Get("games");
+        var list = (r["games"] as JsonArray ?? new JsonArray()).Where(n => n != null).Select(n => Game.From(n!, api)).ToList();
+        foreach (var g in list)
         {
-            var accept = Ui.Btn("", "Btn.Small", "\uE73E", async () =>
+            g.MergeDetail(games.GetValueOrDefault(g.Slug));
+            games[g.Slug] = g;
+        }
+        storeOrder.Clear();
+        storeOrder.AddRange(list);
+        if (api.User == null) return; // giriş ekranı: okunacak kütüphane yok
+        var lib = await api.Get("library");
+        owned.Clear();
+        foreach (var n in lib["games"] as JsonArray ?? new JsonArray())
+            if (n?["slug"]?.ToString() is { Length: > 0 } slug) owned.Add(slug);
+    }
+
+    private async Task<Game?> GetDetail(string slug)
+    {
+        try
+        {
+            var r = await api.Get("game", "&slug=" + Uri.EscapeDataString(slug));
+            var g = Game.From(r["game"]!, api);
+            games[g.Slug] = g;
+            return g;
+        }
+        catch (Api.ApiException e) when (e.Status == 404) { return null; }
+    }
+
+    private async Task RefreshSocial()
+    {
+        if (socialBusy || api.User == null) return;
+        socialBusy = true;
+        try
+        {
+            var friends = await api.Get("friends");
+            var invites = await api.Get("invites");
+            friendsData = friends;
+            invitesData = invites["invites"] as JsonArray ?? new JsonArray();
+            int waiting = ((friends["incoming"] as JsonArray)?.Count ?? 0) + invitesData.Count;
+            FriendBadge.Visibility = waiting > 0 ? Visibility.Visible : Visibility.Collapsed;
+            FriendBadgeText.Text = waiting.ToString();
+            int online = (friends["friends"] as JsonArray)?.Count(u => u?["online"]?.ToString() == "true") ?? 0;
+            OnlineCount.Text = online > 0 ? online + " arkadaş çevrimiçi" : "";
+            pageSocialHook?.Invoke();
+        }
+        catch { /* bir sonraki turda yeniden denenir */ }
+        finally { socialBusy = false; }
+    }
+
+    // ---------------- Bağlantılar ----------------
+    public void HandleLink(string link)
+    {
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Show();
+        Activate();
+        if (link == "show") return;
+        if (api.User == null || MainArea.Visibility != Visibility.Visible)
+        {
+            pendingLink = link; // girişten sonra açılır
+            return;
+        }
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var u)) return;
+        string slug = Uri.UnescapeDataString(u.AbsolutePath.Trim('/'));
+        if (u.Host == "game") _ = GoGame(slug);
+        else if (u.Host == "play") _ = PlayFlow(slug, System.Web.HttpUtility.ParseQueryString(u.Query)["join"]);
+    }
+
+    private void OpenUrl(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception ex) { Toast("Açılamadı", ex.Message, "error"); }
+    }
+
+    private string LegalUrl(string page) => api.BaseUrl + "/" + page;
+
+    private void OnLegal(object sender, RoutedEventArgs e)
+    {
+        string text = (sender as Hyperlink)?.Inlines.FirstInline is Run r ? r.Text : "";
+        OpenUrl(LegalUrl(text.StartsWith("Gizlilik") ? "gizlilik" : text.StartsWith("Çerez") ? "cerez" : "kosullar"));
+    }
+
+    // ---------------- Pencere ----------------
+    private void OnMinimize(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+    private void OnMaximize(object sender, RoutedEventArgs e)
+        => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+
+    private void OnClose(object sender, RoutedEventArgs e) => Close();
+
+    // ---------------- Bildirimler ----------------
+    private void Toast(string title, string text = "", string kind = "info", (string, Action, bool)[]? actions = null)
+    {
+        var (glyph, brush) = kind switch { "success" => (Ui.IcCheck, "Ok"), "error" => (Ui.IcError, "Danger"), _ => (Ui.IcInfo, "Accent") };
+        var row = new DockPanel();
+        var icon = Ui.Icon(glyph, 18, brush, new Thickness(0, 1, 12, 0));
+        icon.VerticalAlignment = VerticalAlignment.Top;
+        row.Children.Add(icon);
+        var body = new StackPanel();
+        body.Children.Add(Ui.CreateText(title, 14, "Text", FontWeights.SemiBold, null, true));
+        if (text.Length > 0) body.Children.Add(Ui.CreateText(text, 12.5, "Muted", null, new Thickness(0, 3, 0, 0), true));
+        row.Children.Add(body);
+        var toast = new Border { Width = 360, Background = Ui.FindBrush("Panel2"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 10, 0, 0), Effect = Ui.Shadow(30, .5, 8), Child = row };
+        void Dismiss() => ToastHost.Children.Remove(toast);
+        if (actions is { Length: > 0 })
+        {
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+            foreach (var (label, action, primary) in actions)
+                buttons.Children.Add(Ui.Btn(label, primary ? "Btn.Small" : "Btn.SmallSecondary", null, () => { Dismiss(); action(); }, new Thickness(0, 0, 8, 0)));
+            body.Children.Add(buttons);
+        }
+        ToastHost.Children.Add(toast);
+        Ui.FadeIn(toast, 12, 260);
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(actions is { Length: > 0 } ? 10 : 5) };
+        timer.Tick += (_, _) => { timer.Stop(); Dismiss(); };
+        timer.Start();
+    }
+
+    // ---------------- Launcher güncellemesi ----------------
+    private async Task CheckLauncherUpdate(bool manual)
+    {
+        try
+        {
+            var r = await api.Get("launcher");
+            string version = r["version"]?.ToString() ?? "";
+            updateUrl = r["url"]?.ToString();
+            if (Version.TryParse(version, out var v) && v > Version.Parse(AppVersion) && !string.IsNullOrEmpty(updateUrl))
             {
-                try
-                {
-                    await api.Post("friend_respond", new InviteResponsePayload<string, string>(id, "1"));
-                    Toast("Artık arkadaşsınız", name + " arkadaş listende.", "success");
-                }
-                catch (Exception ex)
-                {
-                    Toast("İşlem başarısız", ex.Message, "error");
-                }
-                await RefreshSocial();
-            }, new Thickness(0, 0, 6, 0));
-            accept.ToolTip = "Kabul et";
-            accept.Width = 36;
-            accept.Padding = new Thickness(0);
-            var reject = Ui.Btn("", "Btn.SmallSecondary", "\uE711", async () =>
-            {
-                try
-                {
-                    await api.Post("friend_respond", new InviteResponsePayload<string, string>(id, "0"));
-                }
-                catch
-                {
-                }
-                await RefreshSocial();
-            }, null);
-            reject.ToolTip = "Reddet";
-            reject.Width = 36;
-            reject.Padding = new Thickness(0);
-            actions.Children.Add(accept);
-            actions.Children.Add(reject);
+                UpdateText.Text = $"PelreVio {version} hazır (şu an {AppVersion}).";
+                UpdateBanner.Visibility = Visibility.Visible;
+                if (manual) Toast("Güncelleme var", "PelreVio " + version + " indirilebilir.", "info");
+            }
+            else if (manual) Toast("PelreVio güncel", "Sürüm " + AppVersion + " en son sürüm.", "success");
+        }
+        catch (Exception ex) { if (manual) Toast("Güncelleme denetlenemedi", ex.Message, "error"); }
+    }
+
+    private async void OnUpdateLauncher(object sender, RoutedEventArgs e)
+    {
+        if (updateUrl == null) return;
+        UpdateBtn.IsEnabled = false;
+        UpdateText.Text = "Güncelleme indiriliyor…";
+        try
+        {
+            string exe = Environment.ProcessPath!;
+            using var http = new HttpClient();
+            await File.WriteAllBytesAsync(exe + ".new", await http.GetByteArrayAsync(api.Asset(updateUrl)));
+            // Çalışan exe silinemez ama adı değişebilir: eskisi kenara, yenisi yerine.
+            File.Move(exe, exe + ".old", true);
+            File.Move(exe + ".new", exe);
+            // Yeni sürüm bu süreç kapanınca başlar; tek örnek kilidi o zamana dek serbest kalır.
+            Process.Start(new ProcessStartInfo("cmd.exe", $"/c timeout /t 2 /nobreak >nul & start \"\" \"{exe}\"") { CreateNoWindow = true, UseShellExecute = false });
+            Application.Current.Shutdown();
+        }
+        catch (Exception ex)
+        {
+            UpdateBtn.IsEnabled = true;
+            UpdateText.Text = "Güncelleme indirilemedi.";
+            Toast("Güncellenemedi", ex.Message, "error");
+        }
+    }
+
+    private void OnHideBanner(object sender, RoutedEventArgs e) => UpdateBanner.Visibility = Visibility.Collapsed;
+
+    // ---------------- Arayüz testi ----------------
+    private async Task CaptureAsync(string name, int ms)
+    {
+        await Task.Delay(ms);
+        // --uitest user pass png: görüntü verilen yolun yanına yazılır ("" o yolun kendisi).
+        string full = Path.GetFullPath(Environment.GetCommandLineArgs()[^1]);
+        string file = name.Length == 0 ? full : Path.Combine(Path.GetDirectoryName(full)!, Path.GetFileNameWithoutExtension(full) + "_" + name + ".png");
+        var bmp = new RenderTargetBitmap((int)Math.Max(1, Root.ActualWidth), (int)Math.Max(1, Root.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+        bmp.Render(Root);
+        var png = new PngBitmapEncoder();
+        png.Frames.Add(BitmapFrame.Create(bmp));
+        using var fs = File.Create(file);
+        png.Save(fs);
+    }
+
+    // ---------------- Auth ----------------
+    private async System.Threading.Tasks.Task LoadAuthArt()
+    {
+        try
+        {
+            if (storeOrder.Count == 0) await LoadStore();
+            var g = storeOrder.FirstOrDefault(x => x.Featured) ?? storeOrder.FirstOrDefault();
+            if (g == null) return;
+            AuthGameTitle.Text = g.Title.ToUpper(Ui.Culture);
+            AuthGameTag.Text = g.Tagline;
+            AuthGameBadge.Visibility = Visibility.Visible;
+            var img = await ImageCache.Get(g.Hero, 1920);
+            if (img == null) return;
+            AuthBg.Source = img;
+            AuthBg.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 0.9, TimeSpan.FromMilliseconds(900)));
+            var ken = new DoubleAnimation(1.08, 1.0, TimeSpan.FromSeconds(24)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase() };
+            AuthBgScale.BeginAnimation(ScaleTransform.ScaleXProperty, ken);
+            AuthBgScale.BeginAnimation(ScaleTransform.ScaleYProperty, ken);
+        }
+        catch { /* atmosfer onu yakar, patlamaz */ }
+    }
+
+    private void ShowAuth(bool register = false)
+    {
+        HideOverlay(BootArea);
+        MainArea.Visibility = Visibility.Collapsed;
+        AuthArea.Visibility = Visibility.Visible;
+        Ui.FadeIn(AuthArea, 0, 400);
+        if (AuthBg.Source == null) _ = LoadAuthArt();
+        if (register)
+        {
+            TabRegister.IsChecked = true;
+            SetAuthMode(true);
         }
         else
         {
-            var undo = Ui.Btn("Geri al", "Btn.SmallSecondary", null, async () =>
-            {
-                try
-                {
-                    await api.Post("friend_remove", new IdPayload<string>(id));
-                }
-                catch
-                {
-                }
-                await RefreshSocial();
-            }, null);
-            actions.Children.Add(undo);
+            TabLogin.IsChecked = true;
+            SetAuthMode(false);
         }
-        dock.Children.Add(actions);
-        var info = new StackPanel { Margin = new Thickness(12, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
-        info.Children.Add(Ui.CreateText(name, 14, "Text", FontWeights.SemiBold, null, false));
-        info.Children.Add(Ui.CreateText(incoming ? "Arkadaşlık isteği gönderdi" : "Yanıt bekleniyor", 12, "Muted", null, null, false));
-        dock.Children.Add(info);
-        return dock;
+        if (!testMode) (register ? (FrameworkElement)RMail : LUser).Focus();
     }
 
-    private sealed class CardContext
+    private void OnAuthTab(object sender, RoutedEventArgs e)
     {
-        public DownloadJob Job;
-        public MainWindow Owner;
-        public Game Game;
-        public Border ThumbnailBorder;
-        public StackPanel ControlPanel;
-        public TextBlock state;
-        public ProgressBar bar;
-        public (FrameworkElement, TextBlock) SizeCell, SpeedCell, EtaCell, PercentCell;
-        public TextBlock file;
-        public string lastCtl;
+        if (LoginPanel == null) return; // kurulum içindeki ilk IsChecked atamaları şablon hazır olmadan geçer
+        SetAuthMode(sender == TabRegister);
+    }
 
-        internal void ApplyThumbnail(Task<BitmapSource?> t)
-        {
-            if (t.Result != null) ThumbnailBorder.Background = new ImageBrush(t.Result) { Stretch = Stretch.UniformToFill };
-        }
+    private void SetAuthMode(bool register)
+    {
+        registerMode = register;
+        LoginPanel.Visibility = register ? Visibility.Collapsed : Visibility.Visible;
+        RegPanel.Visibility = register ? Visibility.Visible : Visibility.Collapsed;
+        AuthTitle.Text = register ? "Hesap oluştur" : "Tekrar hoş geldin";
+        AuthSub.Text = register ? "Ücretsiz bir Telrano hesabıyla oyunlarını ve arkadaşlarını tek yerde topla." : "Telrano hesabınla giriş yap.";
+        AuthBtnText.Text = register ? "Hesap oluştur" : "Giriş yap";
+        AuthLegalLine.Visibility = register ? Visibility.Collapsed : Visibility.Visible;
+        AuthError(null);
+        Ui.FadeIn(register ? (FrameworkElement)RegPanel : LoginPanel, 8);
+    }
 
-        internal void Refresh()
+    private void AuthError(string? msg)
+    {
+        AuthErr.Text = msg ?? "";
+        AuthErrBox.Visibility = string.IsNullOrEmpty(msg) ? Visibility.Collapsed : Visibility.Visible;
+        if (!string.IsNullOrEmpty(msg))
         {
-            var j = Job;
-            var g = Game;
-            bar.Value = j.Fraction;
-            state.Text = j.State switch
-            {
-                JobState.Running => j.Verifying ? "Dosyalar doğrulanıyor…"
-                    : j.Total == 0 ? "Hazırlanıyor…"
-                    : j.Verify ? "Onarılıyor" : Installer.InstalledVersion(g.Slug) is string v && v != "partial" ? $"Güncelleniyor · {v} → {g.Version}" : $"İndiriliyor · sürüm {g.Version}",
-                JobState.Paused => "Duraklatıldı · devam ettiğinde kaldığı yerden sürer",
-                JobState.Queued => "Sırada",
-                _ => "",
-            };
-            SizeCell.Item2.Text = j.Total > 0 ? $"{Ui.Size(j.Done)} / {Ui.Size(j.Total)}" : "—";
-            SpeedCell.Item2.Text = j.State == JobState.Running && j.Speed > 0 ? Ui.Speed(j.Speed) : "—";
-            EtaCell.Item2.Text = j.State == JobState.Running ? Ui.Eta(j.Eta) : "—";
-            PercentCell.Item2.Text = $"%{j.Fraction * 100:0}";
-            file.Text = j.File.Length > 0 && j.State == JobState.Running ? j.File : "";
-            var key = j.State.ToString();
-            if (key == lastCtl) return;
-            lastCtl = key;
-            ControlPanel.Children.Clear();
-            if (j.State == JobState.Running) ControlPanel.Children.Add(Ui.Btn("Duraklat", "Btn.SmallSecondary", "\uE769", () => Owner.downloadManager.Pause(j), new Thickness(0, 0, 8, 0)));
-            else ControlPanel.Children.Add(Ui.Btn("Devam et", "Btn.Small", "\uE768", () => Owner.downloadManager.Resume(j), new Thickness(0, 0, 8, 0)));
-            ControlPanel.Children.Add(Ui.Btn("İptal", "Btn.SmallSecondary", "\uE711", () => Owner.downloadManager.Cancel(j)));
+            // Kısa yatay sarsıntı - form hatasını gözle de anlaşılır yapar
+            var shake = new TranslateTransform();
+            AuthErrBox.RenderTransform = shake;
+            var anim = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(360) };
+            foreach (var (ms, x) in new[] { (0, 0.0), (60, -7.0), (120, 6.0), (180, -4.0), (240, 3.0), (360, 0.0) })
+                anim.KeyFrames.Add(new LinearDoubleKeyFrame(x, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(ms))));
+            shake.BeginAnimation(TranslateTransform.XProperty, anim);
         }
     }
 
-    private sealed class DownloadCard
+    private void OnAuthKey(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) OnAuthSubmit(sender, e); }
+
+    private async void OnAuthSubmit(object sender, RoutedEventArgs e)
     {
-        public MainWindow Owner;
-        public DownloadJob Job;
-        public Game Game;
-        public TextBlock st;
-        public ProgressBar bar;
-
-        internal void StartNow() => Owner.downloadManager.StartNow(Job);
-
-        internal void PauseJob() => Owner.downloadManager.Pause(Job);
-
-        internal void ResumeJob() => Owner.downloadManager.Resume(Job);
-
-        internal void CancelJob() => Owner.downloadManager.Cancel(Job);
-
-        internal void OpenGame() => Owner.Launch(Game, null);
-
-        internal void UpdateCard()
+        if (!AuthBtn.IsEnabled) return;
+        AuthError(null);
+        string? error = null;
+        if (registerMode)
         {
-            var j = Job;
-            var g = Game;
-            bar.Value = j.Fraction;
-            bar.Visibility = j.Active ? Visibility.Visible : Visibility.Collapsed;
-            st.Text = j.State switch
-            {
-                JobState.Queued => "Sırada" + (g.SizeBytes > 0 ? $" · {Ui.Size(g.SizeBytes)}" : ""),
-                JobState.Paused => $"Duraklatıldı · %{j.Fraction * 100:0}",
-                JobState.Done => $"{(j.Verify ? "Doğrulandı" : "Tamamlandı")} · {j.Finished:HH:mm}",
-                JobState.Failed => "Başarısız: " + j.Error,
-                _ => "",
-            };
-            if (j.State == JobState.Failed) st.Foreground = Ui.FindBrush("Danger");
+            if (!Regex.IsMatch(RMail.Text.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$")) error = "Geçerli bir e-posta adresi gir.";
+            else if (RFirst.Text.Trim().Length == 0 || RLast.Text.Trim().Length == 0) error = "Adını ve soyadını gir.";
+            else if (!NickRx.IsMatch(RNick.Text.Trim())) error = "Takma ad 3-20 karakter olmalı (harf, rakam, _ . -).";
+            else if (RPass.Password.Length < 8) error = "Şifre en az 8 karakter olmalı.";
+            else if (RPass.Password != RPass2.Password) error = "Şifreler aynı değil.";
+            else if (CTerms.IsChecked != true) error = "Devam etmek için Kullanım Koşulları, Lisans Sözleşmesi ve Gizlilik Politikası'nı kabul etmelisin.";
+            else if (CAge.IsChecked != true) error = "PelreVio'e kayıt olmak için 16 yaşından büyük olmalısın.";
         }
-    }
+        else if (LUser.Text.Trim().Length == 0 || LPass.Password.Length == 0) error = "E-posta / takma ad ve şifreni gir.";
+        if (error != null) { AuthError(error); return; }
 
-    private sealed class FriendsPageContext
-    {
-        public MainWindow Owner;
-        public TextBlock summary;
-        public StackPanel list;
-        public StackPanel invitesBox;
-        public TextBox box;
-        public StackPanel results;
-        public StackPanel reqBox;
-        public DispatcherTimer debounce;
-        public int searchSeq;
-
-        // Debounced live search
-        internal async void RunSearchAsync(object? sender, EventArgs e)
+        AuthBtn.IsEnabled = false;
+        AuthBtnText.Visibility = Visibility.Hidden;
+        AuthBtnSpin.Visibility = Visibility.Visible;
+        try
         {
-            debounce.Stop();
-            var q = box.Text.Trim();
-            int seq = ++searchSeq;
-            results.Children.Clear();
-            if (q.Length < 2) return;
-            var loading = Ui.Spinner(20, "Accent");
-            loading.HorizontalAlignment = HorizontalAlignment.Left;
-            loading.Margin = new Thickness(6, 8, 0, 4);
-            results.Children.Add(loading);
-            try
+            if (registerMode)
             {
-                var r = await Owner.api.Get("users_search", "&q=" + Uri.EscapeDataString(q));
-                if (seq != searchSeq) return; // a newer search has superseded this one
-                results.Children.Clear();
-                var users = r["users"] as JsonArray ?? new JsonArray();
-                if (users.Count == 0) { results.Children.Add(Ui.CreateText("Bu adla bir oyuncu bulunamadı.", 12.5, "Muted", null, new Thickness(4, 8, 0, 4))); }
-                foreach (var u in users) if (u != null) results.Children.Add(Owner.SearchRow(u));
+                await api.Register(RMail.Text.Trim(), RFirst.Text.Trim(), RLast.Text.Trim(), RNick.Text.Trim(), RPass.Password);
+                RPass.Clear(); RPass2.Clear();
+                Toast("Hoş geldin, " + api.Nickname + "!", "Hesabın oluşturuldu.", "success");
             }
-            catch (Exception ex) { if (seq == searchSeq) { results.Children.Clear(); results.Children.Add(Ui.CreateText(ex.Message, 12.5, "Danger", null, new Thickness(4, 8, 0, 4))); } }
-        }
-
-        internal void OnSearchTextChanged(object sender, TextChangedEventArgs e) { debounce.Stop(); debounce.Start(); }
-
-        internal async void OnSearchKeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.Key != Key.Enter) return;
-            var q = box.Text.Trim();
-            if (q.Length < 3) return;
-            if (await Owner.SendRequest(q)) box.Clear();
-        }
-
-        internal void RefreshFriends()
-        {
-            list.Children.Clear(); invitesBox.Children.Clear(); reqBox.Children.Clear();
-            var friendsData = Owner.friendsData;
-            if (friendsData == null)
+            else
             {
-                // Skeleton until the first response lands
-                for (int i = 0; i < 5; i++)
-                {
-                    var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
-                    row.Children.Add(new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(22), Background = Ui.Shimmer });
-                    var k = new StackPanel { Margin = new Thickness(14, 4, 0, 0) };
-                    k.Children.Add(Ui.Skeleton(140, 14, 5));
-                    k.Children.Add(Ui.Skeleton(90, 11, 4, new Thickness(0, 8, 0, 0)));
-                    row.Children.Add(k);
-                    list.Children.Add(row);
-                }
+                await api.Login(LUser.Text.Trim(), LPass.Password);
+                LPass.Clear();
+            }
+            await EnterMain();
+        }
+        catch (Exception ex) { AuthError(ex.Message); }
+        finally
+        {
+            AuthBtn.IsEnabled = true;
+            AuthBtnText.Visibility = Visibility.Visible;
+            AuthBtnSpin.Visibility = Visibility.Collapsed;
+        }
+    }
+
+    // ---------------- Game detail ----------------
+    private async System.Threading.Tasks.Task ShowGame(string slug)
+    {
+        var key = currentKey;
+        Game? g = games.TryGetValue(slug, out var cur) && cur.HasDetail ? cur : null;
+        if (g == null)
+        {
+            SetPage(DetailSkeleton());
+            try { g = await GetDetail(slug); }
+            catch (Exception ex)
+            {
+                if (currentKey == key) SetPage(ErrorState("Oyun yüklenemedi", ex.Message, () => ShowGame(slug)));
                 return;
             }
-            var f = friendsData["friends"] as JsonArray ?? new JsonArray();
-            var friends = f.Cast<JsonNode>().Where(u => u != null).ToList();
-            var inc = friendsData["incoming"] as JsonArray ?? new JsonArray();
-            var incoming = inc.Cast<JsonNode>().Where(u => u != null).ToList();
-            var og = friendsData["outgoing"] as JsonArray ?? new JsonArray();
-            var outgoing = og.Cast<JsonNode>().Where(u => u != null).ToList();
-            var online = friends.Where(u => u["online"]?.ToString() == "true").ToList();
-            var offline = friends.Except(online).ToList();
-            summary.Text = friends.Count == 0 ? "Henüz arkadaşın yok." : $"{friends.Count} arkadaş · {online.Count} çevrimiçi";
-
-            if (friends.Count == 0) list.Children.Add(Owner.EmptyState("\uE716", "Birlikte oynamak daha korkutucu", "Arkadaşlarını takma adlarıyla ekle; oyundaki lobiden davet gönderebilir, davetleri buradan kabul edebilirsin."));
-            if (online.Count > 0)
+            if (currentKey != key) return;
+            if (g == null)
             {
-                list.Children.Add(Ui.Overline($"Çevrimiçi — {online.Count}"));
-                foreach (var u in online) list.Children.Add(Owner.FriendRow(u));
-            }
-            if (offline.Count > 0)
-            {
-                list.Children.Add(Ui.Overline($"Çevrimdışı — {offline.Count}", new Thickness(0, 18, 0, 10)));
-                foreach (var u in offline) list.Children.Add(Owner.FriendRow(u));
-            }
-            if (Owner.invitesData.Count > 0)
-            {
-                var group = new StackPanel();
-                group.Children.Add(Ui.CreateText("Oyun davetleri", 16, "Text", FontWeights.SemiBold, new Thickness(0, 0, 0, 12)));
-                foreach (var it in Owner.invitesData) if (it != null) group.Children.Add(Owner.InviteRow(it));
-                var card = Ui.Card(group, new Thickness(20), new Thickness(0, 0, 0, 16), 16);
-                card.BorderBrush = Ui.Hex("#5AE5484D");
-                card.Background = new LinearGradientBrush(Color.FromArgb(48, 229, 72, 77), Color.FromRgb(21, 21, 26), 90);
-                invitesBox.Children.Add(card);
-            }
-            if (incoming.Count > 0 || outgoing.Count > 0)
-            {
-                var g = new StackPanel();
-                if (incoming.Count > 0)
-                {
-                    g.Children.Add(Ui.CreateText($"Gelen istekler ({incoming.Count})", 16, "Text", FontWeights.SemiBold, new Thickness(0, 0, 0, 12)));
-                    foreach (var u in incoming) g.Children.Add(Owner.RequestRow(u, incoming: true));
-                }
-                if (outgoing.Count > 0)
-                {
-                    g.Children.Add(Ui.CreateText("Gönderilen istekler", 14, "Muted", FontWeights.SemiBold, new Thickness(0, incoming.Count > 0 ? 14 : 0, 0, 10)));
-                    foreach (var u in outgoing) g.Children.Add(Owner.RequestRow(u, incoming: false));
-                }
-                reqBox.Children.Add(Ui.Card(g, new Thickness(20), new Thickness(0, 0, 0, 16), 16));
+                SetPage(EmptyState("\uE719", "Oyun bulunamadı", "Bu oyun mağazada yok ya da kaldırılmış.", "Mağazaya dön", () => Navigate("store", ShowStore, true)));
+                return;
             }
         }
+
+        var page = new StackPanel { Margin = new Thickness(28, 0, 28, 56) };
+
+        // Hero
+        var hero = new Grid { Height = 420 };
+        hero.Children.Add(Ui.Picture(g.Hero, 18, 1920, Stretch.UniformToFill));
+        hero.Children.Add(new Border
+        {
+            CornerRadius = new CornerRadius(18),
+            Background = new LinearGradientBrush(
+                new GradientStopCollection {
+                    new GradientStop(Color.FromArgb(0x10, 0, 0, 0), 0), new GradientStop(Color.FromArgb(0x40, 12, 12, 15), .5),
+                    new GradientStop(Color.FromArgb(0xF5, 12, 12, 15), 1) },
+                new Point(0, 0), new Point(0, 1))
+        });
+        hero.Children.Add(new Border
+        {
+            CornerRadius = new CornerRadius(18),
+            Background = new LinearGradientBrush(Color.FromArgb(0xB0, 12, 12, 15), Color.FromArgb(0, 0, 0, 0), 0),
+        });
+        var heroBody = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(44, 0, 420, 40) };
+        var chips = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
+        // Rozetler: demo + yaş + tür
+        if (g.IsDemo)
+        {
+            var demo = Ui.Badge("DEMO", "Gold", "#1B1405", 11);
+            demo.Margin = new Thickness(0, 0, 8, 6);
+            chips.Children.Add(demo);
+        }
+        if (g.Age.Length > 0)
+        {
+            var age = Ui.Badge(g.Age, "#33FFFFFF", "#FFFFFF", 11);
+            age.Margin = new Thickness(0, 0, 8, 6);
+            chips.Children.Add(age);
+        }
+        foreach (var gn in g.Genre.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            chips.Children.Add(Ui.Chip(gn));
+        heroBody.Children.Add(chips);
+        if (!string.IsNullOrEmpty(g.Logo))
+        {
+            var logo = new Image { MaxHeight = 130, MaxWidth = 460, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform };
+            Ui.SetImage(logo, g.Logo, 920);
+            heroBody.Children.Add(logo);
+        }
+        else heroBody.Children.Add(Ui.DisplayText(g.Title.ToUpper(Ui.Culture), 68, new Thickness(-2, 0, 0, 2)));
+        var tagline = Ui.CreateText(g.Tagline, 17, null, null, null, true);
+        tagline.Foreground = Ui.Hex("#E6FFFFFF");
+        heroBody.Children.Add(tagline);
+        hero.Children.Add(heroBody);
+        page.Children.Add(hero);
+
+        // Body: galeri + sidebar
+        var body = new Grid();
+        body.ColumnDefinitions.Add(new ColumnDefinition());
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(36) });
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(350) });
+        var left = new StackPanel { Margin = new Thickness(0, 30, 0, 0) };
+        body.Children.Add(left);
+
+        if (g.Shots.Count > 0) left.Children.Add(Gallery(g));
+        left.Children.Add(Tabs(g));
+
+        var sidebar = Sidebar(g);
+        Grid.SetColumn(sidebar, 2);
+        sidebar.Margin = new Thickness(0, -230, 24, 0);
+        sidebar.VerticalAlignment = VerticalAlignment.Top;
+        body.Children.Add(sidebar);
+        page.Children.Add(body);
+
+        SetPage(Ui.PageScroller(page));
     }
 
-    private sealed partial class FriendRow2
+    private static Button ToolButton(string glyph, string text, Action click)
     {
-        public MainWindow Owner;
-        public string name;
-        public string id;
-        public Border row;
-        public Button more;
+        var b = new Button { Style = Ui.FindStyle("Btn.SmallSecondary"), Height = 54, Margin = new Thickness(0, 0, 6, 0), Padding = new Thickness(4, 0, 4, 0) };
+        var panel = new StackPanel();
+        panel.Children.Add(new TextBlock { Text = glyph, FontFamily = Ui.IconFont, FontSize = 15, HorizontalAlignment = HorizontalAlignment.Center });
+        panel.Children.Add(new TextBlock { Text = text, FontSize = 11.5, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 5, 0, 0) });
+        b.Content = panel;
+        b.ToolTip = text;
+        b.Click += (_, _) => click();
+        return b;
+    }
 
-        // Hover action reveal
-        internal void OnRowMouseEnter(object sender, MouseEventArgs e) { row.Background = Ui.FindBrush("Panel"); Ui.To(more, UIElement.OpacityProperty, 1, 150); }
-
-        internal void OnRowMouseLeave(object sender, MouseEventArgs e) { row.Background = Brushes.Transparent; Ui.To(more, UIElement.OpacityProperty, 0, 200); }
-
-        internal void OnMoreClicked(object sender, RoutedEventArgs e) { var m = BuildContextMenu(); m.PlacementTarget = more; m.Placement = PlacementMode.Bottom; m.IsOpen = true; }
-
-        private ContextMenu BuildContextMenu()
+    private FrameworkElement Sidebar(Game g)
+    {
+        var ctx = new GameRowContext { Owner = this, Game = g };
+        var card = new StackPanel();
+        var border = new Border { Background = Ui.FindBrush("Panel"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(18), Padding = new Thickness(22), Effect = Ui.Shadow(40, .6, 10), Child = card };
+        var cover = Ui.Picture(g.Cover, 12, 700, Stretch.UniformToFill);
+        cover.Height = 172.125;
+        card.Children.Add(cover);
+        var priceRow = new DockPanel { Margin = new Thickness(0, 20, 0, 16) };
+        if (g.Age.Length > 0)
         {
-            var menu = new ContextMenu();
-            var item = new MenuItem { Header = "Arkadaşlıktan çıkar", Icon = new TextBlock { Text = "\uE74D", FontFamily = Ui.IconFont } };
-            item.Click += RemoveFriendClick;
-            menu.Items.Add(item);
-            return menu;
+            var age = Ui.Badge(g.Age, "Panel3", "Text", 12);
+            DockPanel.SetDock(age, Dock.Right);
+            priceRow.Children.Add(age);
         }
+        var priceStack = new StackPanel();
+        if (g.IsDemo) priceStack.Children.Add(Ui.CreateText("DEMO SÜRÜMÜ", 10.5, "Gold", FontWeights.Bold, new Thickness(0, 0, 0, 2), false));
+        priceStack.Children.Add(Ui.CreateText(g.Price, 22, "Text", FontWeights.Bold, null, false));
+        priceRow.Children.Add(priceStack);
+        card.Children.Add(priceRow);
+
+        var actionBtn = ActionButton(g, true, null);
+        card.Children.Add(actionBtn);
+
+        // İlerleme bloğu: çubuk + durum satırı + kontrol düğmeleri
+        ctx.prog = new StackPanel { Margin = new Thickness(0, 14, 0, 0), Visibility = Visibility.Collapsed };
+        ctx.bar = new ProgressBar { Maximum = 1, Height = 6 };
+        var progLine = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
+        ctx.right = Ui.CreateText("", 12, "Muted", null, null, false);
+        DockPanel.SetDock(ctx.right, Dock.Right);
+        progLine.Children.Add(ctx.right);
+        ctx.left = Ui.CreateText("", 12, "Muted", null, null, false);
+        progLine.Children.Add(ctx.left);
+        ctx.ControlPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+        ctx.prog.Children.Add(ctx.bar);
+        ctx.prog.Children.Add(progLine);
+        ctx.prog.Children.Add(ctx.ControlPanel);
+        card.Children.Add(ctx.prog);
+
+        ctx.tools = new UniformGrid { Columns = 3, Margin = new Thickness(0, 12, 0, 0) };
+        ctx.tools.Children.Add(ToolButton("\uE9F5", "Doğrula", ctx.StartInstallCommand));
+        ctx.tools.Children.Add(ToolButton("\uE838", "Klasör", ctx.OpenFolderCommand));
+        ctx.tools.Children.Add(ToolButton("\uE74D", "Kaldır", ctx.UninstallCommand));
+        card.Children.Add(ctx.tools);
+
+        ctx.status = Ui.CreateText("", 12, "Subtle", null, new Thickness(0, 12, 0, 0), true);
+        card.Children.Add(ctx.status);
+        ctx.UpdateProgress();
+        pageUpdaters.Add(ctx.UpdateProgress);
+
+        // Bilgi satırları
+        ctx.info = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
+        ctx.AddInfoRow("Geliştirici", g.Developer);
+        ctx.AddInfoRow("Yayıncı", "PelreVio");
+        ctx.AddInfoRow("Tür", g.Genre);
+        ctx.AddInfoRow("Oyuncu", g.Players.Length > 0 ? g.Players : $"{g.MaxPlayers} oyuncuya kadar");
+        ctx.AddInfoRow("Boyut", g.SizeBytes > 0 ? Ui.Size(g.SizeBytes) : "");
+        ctx.AddInfoRow("Sürüm", g.Version.Length > 0 ? g.Version : "Yakında");
+        ctx.AddInfoRow("Diller", g.Languages);
+        card.Children.Add(ctx.info);
+
+        var links = new WrapPanel { Margin = new Thickness(0, 18, 0, 0) };
+        links.Children.Add(Ui.Btn("Web sayfası", "Btn.SmallSecondary", "\uE774", ctx.OpenStoreCommand, new Thickness(0, 0, 8, 8)));
+        if (g.Trailer.Length > 0) links.Children.Add(Ui.Btn("Fragman", "Btn.SmallSecondary", "\uE768", ctx.OpenTrailerCommand, new Thickness(0, 0, 8, 8)));
+        card.Children.Add(links);
+
+        return border;
     }
 }
