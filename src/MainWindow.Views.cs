@@ -81,8 +81,8 @@ public partial class MainWindow : Window
                 index = i;
                 var g = items[i];
                 if (animate) {
-                    YMain.Animate(content, UIElement.OpacityProperty, 1, 0, 170, null, item => { if (item != null) { foreach (var a in heroUpdaters) a(); } });
-                    YMain.Animate(content, UIElement.OpacityProperty, 0, 1, 240, null);
+                    Ui.Animate(content, UIElement.OpacityProperty, 1, 0, 170, null, item => { if (item != null) { foreach (var a in heroUpdaters) a(); } });
+                    Ui.Animate(content, UIElement.OpacityProperty, 0, 1, 240, null);
                 }
                 else { foreach (var a in heroUpdaters) a(); content.Opacity = 1; }
                 // accent glow rengi cover üzerinden
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
                 // görsel çapraz geçiş + ken-burns
                 var front = useA ? imgA : imgB; var back = useA ? imgB : imgA; useA = !useA;
                 _ = SetHeroImage(front, back, g.Hero, ph);
-                for (int n = 0; n < thumbs.Count; n++) { bool act = n == i; YMain.To(thumbs[n].box, Border.BackgroundProperty, act ? Ui.FindBrush("Panel2") : Brushes.Transparent, 220); thumbs[n].bar.Width = act ? 44 : 0; }
+                for (int n = 0; n < thumbs.Count; n++) { bool act = n == i; Ui.To(thumbs[n].box, Border.BackgroundProperty, act ? Ui.FindBrush("Panel2") : Brushes.Transparent, 220); thumbs[n].bar.Width = act ? 44 : 0; }
                 heroTimer?.Stop(); heroTimer = new DispatcherTimer { Interval = HeroInterval };
                 heroTimer.Tick += (_, _) => ApplySlide((index + 1) % items.Count, true);
                 heroTimer.Start();
@@ -114,8 +114,8 @@ public partial class MainWindow : Window
                 Grid.SetColumnSpan(bar, 2); cell.Children.Add(bar);
                 box.Child = cell;
                 box.MouseLeftButtonUp += (_, _) => ApplySlide(idx, true);
-                box.MouseEnter += (_, _) => { if (idx != index) YMain.To(box, Border.BackgroundProperty, Ui.FindBrush("Panel"), 140); };
-                box.MouseLeave += (_, _) => { if (idx != index) YMain.To(box, Border.BackgroundProperty, Brushes.Transparent, 200); };
+                box.MouseEnter += (_, _) => { if (idx != index) Ui.To(box, Border.BackgroundProperty, Ui.FindBrush("Panel"), 140); };
+                box.MouseLeave += (_, _) => { if (idx != index) Ui.To(box, Border.BackgroundProperty, Brushes.Transparent, 200); };
                 thumbs.Add((box, bar));
                 strip.Children.Add(box);
             }

@@ -310,6 +310,30 @@ public static class Ui
     public static void To(UIElement target, DependencyProperty dp, double to, int ms = 220)
         => target.BeginAnimation(dp, new DoubleAnimation(to, TimeSpan.FromMilliseconds(ms)) { EasingFunction = EaseOut });
 
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<UIElement, Task> chains = new();
+
+    /// <summary>Sıralı animasyonlar: aynı öğedeki bir sonraki animasyon öncekinin bitişini bekler.</summary>
+    public static void Animate(UIElement target, DependencyProperty dp, double from, double to, int ms, IEasingFunction? ease, Action<object?>? done = null)
+    {
+        var prev = chains.TryGetValue(target, out var t) ? t : Task.CompletedTask;
+        var finished = new TaskCompletionSource();
+        chains.AddOrUpdate(target, finished.Task);
+        prev.ContinueWith(_ =>
+        {
+            var a = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(ms)) { EasingFunction = ease ?? EaseOut };
+            a.Completed += (clock, _) => { done?.Invoke(clock); finished.TrySetResult(); };
+            target.BeginAnimation(dp, a);
+        }, TaskScheduler.FromCurrentSynchronizationContext());
+    }
+
+    /// <summary>Fırçayı renk geçişiyle değiştirir.</summary>
+    public static void To(DependencyObject target, DependencyProperty dp, Brush to, int ms)
+    {
+        var brush = new SolidColorBrush((target.GetValue(dp) as SolidColorBrush)?.Color ?? Colors.Transparent);
+        target.SetValue(dp, brush);
+        brush.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation((to as SolidColorBrush)?.Color ?? Colors.Transparent, TimeSpan.FromMilliseconds(ms)) { EasingFunction = EaseOut });
+    }
+
     /// <summary>Kart hover'da resmi hafif yakınlaştır + kartı yukarı kaldır.</summary>
     public static void HoverZoom(FrameworkElement card, Grid picture, double zoom = 1.06)
     {
@@ -415,32 +439,5 @@ public static class Ui
         if (t.TotalHours >= 1) return $"{(int)t.TotalHours} sa {t.Minutes} dk";
         if (t.TotalMinutes >= 1) return $"{t.Minutes} dk {t.Seconds} sn";
         return $"{t.Seconds} sn";
-    }
-}
-
-/// <summary>Sıralı animasyonlar: aynı öğedeki bir sonraki animasyon öncekinin bitişini bekler.</summary>
-public static class YMain
-{
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<UIElement, Task> chains = new();
-
-    public static void Animate(UIElement target, DependencyProperty dp, double from, double to, int ms, IEasingFunction? ease, Action<object?>? done = null)
-    {
-        var prev = chains.TryGetValue(target, out var t) ? t : Task.CompletedTask;
-        var finished = new TaskCompletionSource();
-        chains.AddOrUpdate(target, finished.Task);
-        prev.ContinueWith(_ =>
-        {
-            var a = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(ms)) { EasingFunction = ease ?? Ui.EaseOut };
-            a.Completed += (clock, _) => { done?.Invoke(clock); finished.TrySetResult(); };
-            target.BeginAnimation(dp, a);
-        }, TaskScheduler.FromCurrentSynchronizationContext());
-    }
-
-    /// <summary>Fırçayı renk geçişiyle değiştirir.</summary>
-    public static void To(DependencyObject target, DependencyProperty dp, Brush to, int ms)
-    {
-        var brush = new SolidColorBrush((target.GetValue(dp) as SolidColorBrush)?.Color ?? Colors.Transparent);
-        target.SetValue(dp, brush);
-        brush.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation((to as SolidColorBrush)?.Color ?? Colors.Transparent, TimeSpan.FromMilliseconds(ms)) { EasingFunction = Ui.EaseOut });
     }
 }
