@@ -180,8 +180,8 @@ public partial class MainWindow
 	private Button ActionButton(Game g, bool big = true, Action? afterClick = null)
 	{
 		var ctx = new ActionButtonContext { Owner = this, Game = g, afterClick = afterClick };
-		ctx.ActionButton2 = new Button { Style = Ui.FindStyle(big ? "Btn.Primary" : "Btn.Small"), HorizontalContentAlignment = HorizontalAlignment.Stretch };
-		if (big) ctx.ActionButton2.Height = 52;
+		ctx.Button = new Button { Style = Ui.FindStyle(big ? "Btn.Primary" : "Btn.Small"), HorizontalContentAlignment = HorizontalAlignment.Stretch };
+		if (big) ctx.Button.Height = 52;
 		var grid = new Grid();
 		var content = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
 		ctx.IconLabel = new TextBlock { FontFamily = Ui.IconFont, FontSize = big ? 15 : 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 10, 0) };
@@ -189,11 +189,11 @@ public partial class MainWindow
 		content.Children.Add(ctx.IconLabel);
 		content.Children.Add(ctx.TextLabel);
 		grid.Children.Add(content);
-		ctx.ActionButton2.Content = grid;
+		ctx.Button.Content = grid;
 		ctx.UpdateState();
 		pageUpdaters.Add(ctx.UpdateState);
-		ctx.ActionButton2.Click += ctx.OnActionClicked;
-		return ctx.ActionButton2;
+		ctx.Button.Click += ctx.OnActionClicked;
+		return ctx.Button;
 	}
 
 	private async Task PrimaryAction(Game g)

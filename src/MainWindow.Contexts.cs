@@ -13,7 +13,7 @@ namespace PelreVio;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class FriendRow2
+    private sealed partial class FriendRowContext
     {
         internal void OnRowRightClick(object sender, MouseButtonEventArgs e)
         {
@@ -69,9 +69,9 @@ public partial class MainWindow : Window
 
         internal bool IsAvailable(Game g) => Installer.IsInstalled(g.Slug) || Owner.downloadManager.Find(g.Slug) != null;
 
-        internal void GoToStore() => Owner.Navigate("store", ShowStore2, true);
+        internal void GoToStore() => Owner.Navigate("store", ShowStore, true);
 
-        internal Task ShowStore2() => Owner.ShowStore();
+        internal Task ShowStore() => Owner.ShowStore();
 
         internal void ShowAllGames(object sender, RoutedEventArgs e)
         {
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class CardContext2
+    private sealed class LibraryCardContext
     {
         public MainWindow Main;
         public Game Game;
@@ -152,9 +152,9 @@ public partial class MainWindow : Window
             CreateMenuItem("\uE719", "Mağaza sayfası", OpenStorePage, true, ref holder);
             holder.Menu.Items.Add(new Separator());
             CreateMenuItem("\uE9F5", "Dosyaları doğrula", VerifyFiles, installed && Main.downloadManager.Find(Game.Slug) == null, ref holder);
-            CreateMenuItem("\uE838", "Klasörü aç", OpenFolder2, installed, ref holder);
+            CreateMenuItem("\uE838", "Klasörü aç", OpenFolder, installed, ref holder);
             holder.Menu.Items.Add(new Separator());
-            CreateMenuItem("\uE74D", "Kaldır", Uninstall2, installed, ref holder);
+            CreateMenuItem("\uE74D", "Kaldır", Uninstall, installed, ref holder);
             return holder.Menu;
         }
 
@@ -164,9 +164,9 @@ public partial class MainWindow : Window
 
         internal void VerifyFiles() => Main.StartInstall(Game, true, null);
 
-        internal void OpenFolder2() => Main.OpenFolder(Game);
+        internal void OpenFolder() => Main.OpenFolder(Game);
 
-        internal void Uninstall2() => Main.Uninstall(Game);
+        internal void Uninstall() => Main.Uninstall(Game);
 
         internal void ShowMoreMenu(object sender, RoutedEventArgs e)
         {
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             card.BorderBrush = Ui.FindBrush("Line2");
         }
 
-        internal void HideOverlay2(object sender, MouseEventArgs e)
+        internal void HideOverlay(object sender, MouseEventArgs e)
         {
             Ui.To(overlay, UIElement.OpacityProperty, 0, 220);
             card.BorderBrush = Ui.FindBrush("Line");

@@ -75,7 +75,7 @@ public partial class MainWindow
         state.cur = -1;
         for (int i = 0; i < g.Shots.Count; i++)
         {
-            var shot = new ShotFrame { Gallery2 = state };
+            var shot = new ShotFrame { Gallery = state };
             var thumb = Ui.Picture(g.Shots[i], 8, 320, Stretch.UniformToFill);
             shot.frame = new Border
             {

@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     private FrameworkElement ActiveCard(DownloadJob j, Dictionary<DownloadJob, Action> rows)
     {
-        var card = new CardContext();
+        var card = new ActiveCardContext();
         card.Job = j;
         card.Owner = this;
         card.Game = card.Job.Game;
@@ -187,7 +187,7 @@ public partial class MainWindow
 
     private FrameworkElement FriendRow(JsonNode u)
     {
-        var friend = new FriendRow2();
+        var friend = new FriendRowContext();
         friend.Owner = this;
         friend.name = u["nickname"]?.ToString() ?? u["username"]?.ToString() ?? "";
         friend.id = u["id"]?.ToString() ?? "";
@@ -319,7 +319,7 @@ public partial class MainWindow
         return dock;
     }
 
-    private sealed class CardContext
+    private sealed class ActiveCardContext
     {
         public DownloadJob Job;
         public MainWindow Owner;
@@ -516,7 +516,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class FriendRow2
+    private sealed partial class FriendRowContext
     {
         public MainWindow Owner;
         public string name;

@@ -533,7 +533,7 @@ public partial class MainWindow : Window
         public Game Game;
         public TextBlock TextLabel;
         public TextBlock IconLabel;
-        public Button ActionButton2;
+        public Button Button;
         public Action afterClick;
 
         internal void UpdateState()
@@ -542,8 +542,8 @@ public partial class MainWindow : Window
             TextLabel.Text = Owner.ActLabel(Game, act);
             IconLabel.Text = ActIcon(act);
             IconLabel.Visibility = act is GameAct.Soon or GameAct.Busy ? Visibility.Collapsed : Visibility.Visible;
-            ActionButton2.IsEnabled = !(act is GameAct.Soon or GameAct.Playing);
-            ActionButton2.Background = act switch
+            Button.IsEnabled = !(act is GameAct.Soon or GameAct.Playing);
+            Button.Background = act switch
             {
                 GameAct.Soon or GameAct.Playing or GameAct.Busy => Ui.FindBrush("Panel3"),
                 _ => Ui.FindBrush("Accent"),
@@ -620,19 +620,19 @@ public partial class MainWindow : Window
     {
         public int idx;
         public Border frame;
-        public GalleryState Gallery2;
+        public GalleryState Gallery;
 
-        internal void OnThumbnailClick(object sender, MouseButtonEventArgs e) => Gallery2.ShowShot(idx);
+        internal void OnThumbnailClick(object sender, MouseButtonEventArgs e) => Gallery.ShowShot(idx);
 
         internal void OnThumbnailMouseEnter(object sender, MouseEventArgs e)
         {
-            if (idx != Gallery2.cur)
+            if (idx != Gallery.cur)
                 Ui.To(frame, UIElement.OpacityProperty, 0.9, 150);
         }
 
         internal void OnThumbnailMouseLeave(object sender, MouseEventArgs e)
         {
-            if (idx != Gallery2.cur)
+            if (idx != Gallery.cur)
                 Ui.To(frame, UIElement.OpacityProperty, 0.55, 200);
         }
     }
@@ -642,9 +642,9 @@ public partial class MainWindow : Window
         public JsonNode node;
         public MainWindow Owner;
 
-        internal void AcceptInvite2() => Owner.AcceptInvite(node);
+        internal void Accept() => Owner.AcceptInvite(node);
 
-        internal void DeclineInvite2() => Owner.DeclineInvite(node);
+        internal void Decline() => Owner.DeclineInvite(node);
     }
 
     private sealed class TabBuilder

@@ -169,7 +169,7 @@ public partial class MainWindow
         body.Children.Add(foot);
         card.Child = body;
 
-        var ctx = new CardContext2 { Main = this, Game = g, progress = progress, stateText = stateText, stateBadge = stateBadge, sub = sub, play = play, more = more, card = card, overlay = overlay, order = order };
+        var ctx = new LibraryCardContext { Main = this, Game = g, progress = progress, stateText = stateText, stateBadge = stateBadge, sub = sub, play = play, more = more, card = card, overlay = overlay, order = order };
         ctx.UpdateState();
         pageUpdaters.Add(ctx.UpdateState);
 
@@ -183,7 +183,7 @@ public partial class MainWindow
 
         Ui.HoverZoom(card, pic, 1.05);
         card.MouseEnter += ctx.ShowOverlay;
-        card.MouseLeave += ctx.HideOverlay2;
+        card.MouseLeave += ctx.HideOverlay;
 
         card.Loaded += ctx.AnimateIn;
         return card;
