@@ -445,7 +445,7 @@ public partial class MainWindow : Window
         internal bool IsUserOnline(JsonNode u) => u?["online"]?.ToString() == "true";
     }
 
-    private sealed class GameRowContext
+    private sealed class SidebarContext
     {
         public MainWindow Owner;
         public Game Game;
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
         public TextBlock status;
         public StackPanel info;
 
-        internal void StartInstallCommand() => Owner.StartInstall(Game, true, null);
+        internal void VerifyCommand() => Owner.StartInstall(Game, true, null);
 
         internal void OpenFolderCommand() => Owner.OpenFolder(Game);
 

@@ -637,7 +637,7 @@ public partial class MainWindow : Window
 
     private FrameworkElement Sidebar(Game g)
     {
-        var ctx = new GameRowContext { Owner = this, Game = g };
+        var ctx = new SidebarContext { Owner = this, Game = g };
         var card = new StackPanel();
         var border = new Border { Background = Ui.FindBrush("Panel"), BorderBrush = Ui.FindBrush("Line2"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(18), Padding = new Thickness(22), Effect = Ui.Shadow(40, .6, 10), Child = card };
         var cover = Ui.Picture(g.Cover, 12, 700, Stretch.UniformToFill);
@@ -675,7 +675,7 @@ public partial class MainWindow : Window
         card.Children.Add(ctx.prog);
 
         ctx.tools = new UniformGrid { Columns = 3, Margin = new Thickness(0, 12, 0, 0) };
-        ctx.tools.Children.Add(ToolButton("\uE9F5", "Doğrula", ctx.StartInstallCommand));
+        ctx.tools.Children.Add(ToolButton("\uE9F5", "Doğrula", ctx.VerifyCommand));
         ctx.tools.Children.Add(ToolButton("\uE838", "Klasör", ctx.OpenFolderCommand));
         ctx.tools.Children.Add(ToolButton("\uE74D", "Kaldır", ctx.UninstallCommand));
         card.Children.Add(ctx.tools);
