@@ -138,10 +138,3 @@ public static class SelfTest
         }
     }
 }
-
-// İstek gövdeleri: özellik adları sunucunun okuduğu alan adlarıdır.
-public sealed record RequestBody<T>(T nickname);
-public sealed record IdPayload<T>(T id);
-public sealed record InviteResponsePayload<T1, T2>(T1 id, T2 accept);
-public sealed record PostPayload<T>(T game);
-public sealed record PresencePayload<T1, T2, T3>(T1 status, T2 watching, T3 activity);

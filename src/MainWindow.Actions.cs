@@ -225,7 +225,7 @@ public partial class MainWindow
 	{
 		try
 		{
-			await api.Post("claim", new PostPayload<string>(g.Slug));
+			await api.Post("claim", new { game = g.Slug });
 			owned.Add(g.Slug);
 			Toast("Kütüphanene eklendi", g.Title + " artık kütüphanende.", "success", []);
 			RefreshPage();
@@ -401,7 +401,7 @@ public partial class MainWindow
 	private async Task SendPresence()
 	{
 		if (api.User == null || running.Values.Any(p => !p.HasExited)) return;
-		try { await api.Post("presence", new PresencePayload<string, string, string>("online", "", "")); }
+		try { await api.Post("presence", new { status = "online", watching = "", activity = "" }); }
 		catch { }
 	}
 
@@ -417,7 +417,7 @@ public partial class MainWindow
 		}
 		try
 		{
-			await api.Post("invite_respond", new InviteResponsePayload<string, string>(id, "1"));
+			await api.Post("invite_respond", new { id, accept = "1" });
 		}
 		catch (Exception ex)
 		{
@@ -430,7 +430,7 @@ public partial class MainWindow
 
 	private async Task DeclineInvite(JsonNode inv)
 	{
-		try { await api.Post("invite_respond", new InviteResponsePayload<string, string>(inv["id"]?.ToString() ?? "", "0")); }
+		try { await api.Post("invite_respond", new { id = inv["id"]?.ToString() ?? "", accept = "0" }); }
 		catch { }
 		await RefreshSocial();
 	}

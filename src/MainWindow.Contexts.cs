@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             if (MessageBox.Show(Owner, $"{name} arkadaş listenden çıkarılsın mı?", "Arkadaşlıktan çıkar", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             try
             {
-                await Owner.api.Post("friend_remove", new IdPayload<string>(id));
+                await Owner.api.Post("friend_remove", new { id });
                 Owner.Toast("Arkadaşlıktan çıkarıldı", name, "info");
             }
             catch (Exception exc) { Owner.Toast("İşlem başarısız", exc.Message, "error"); }

@@ -267,7 +267,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    await api.Post("friend_respond", new InviteResponsePayload<string, string>(id, "1"));
+                    await api.Post("friend_respond", new { id, accept = "1" });
                     Toast("Artık arkadaşsınız", name + " arkadaş listende.", "success");
                 }
                 catch (Exception ex)
@@ -283,7 +283,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    await api.Post("friend_respond", new InviteResponsePayload<string, string>(id, "0"));
+                    await api.Post("friend_respond", new { id, accept = "0" });
                 }
                 catch
                 {
@@ -302,7 +302,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    await api.Post("friend_remove", new IdPayload<string>(id));
+                    await api.Post("friend_remove", new { id });
                 }
                 catch
                 {

@@ -53,7 +53,7 @@ public partial class MainWindow
     {
         try
         {
-            var r = await api.Post("friend_request", new RequestBody<string>(nickname));
+            var r = await api.Post("friend_request", new { nickname });
             if (r["accepted"] != null) Toast("Artık arkadaşsınız", nickname + " arkadaş listende.", "success");
             else Toast("İstek gönderildi", nickname + " kabul edince arkadaş listende görünecek.", "success");
             await RefreshSocial();
