@@ -293,7 +293,6 @@ public partial class MainWindow
         wrap.Children.Add(list.body);
 
         list.rows = new Dictionary<DownloadJob, Action>();
-        list.signature = "";
         list.signature = list.BuildSignature();
         list.RebuildList();
 

@@ -382,7 +382,7 @@ public partial class MainWindow : Window
 
     void AddUserMenuItem(string glyph, string text, Action a, string brush = "Text")
     {
-        var itm = new Button { Style = Ui.FindStyle("Btn.Plain") as Style, Padding = new Thickness(10, 9, 10, 9) };
+        var itm = new Button { Style = Ui.FindStyle("Btn.Plain"), Padding = new Thickness(10, 9, 10, 9) };
         var cont = new StackPanel { Orientation = Orientation.Horizontal };
         cont.Children.Add(Ui.Icon(glyph, 14, brush, new Thickness(0, 0, 12, 0)));
         cont.Children.Add(Ui.CreateText(text, 13.5, brush));

@@ -104,8 +104,8 @@ public partial class MainWindow : Window
                 var cell = new Grid();
                 cell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(92) });
                 cell.ColumnDefinitions.Add(new ColumnDefinition());
-                var art = Ui.Picture(g.Cover, 8, 200, Stretch.UniformToFill) as Grid;
-                art!.Height = 52; cell.Children.Add(art);
+                var art = Ui.Picture(g.Cover, 8, 200, Stretch.UniformToFill);
+                art.Height = 52; cell.Children.Add(art);
                 var meta = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
                 meta.Children.Add(Ui.CreateText(g.Title, 13.5, "Text", FontWeights.SemiBold));
                 meta.Children.Add(Ui.CreateText(g.Price, 11.5, "Muted"));
@@ -142,14 +142,14 @@ public partial class MainWindow : Window
         FrameworkElement GameCard(Game g, int order = 0)
         {
             var card = new StackPanel { Width = CardW, Margin = new Thickness(0, 0, 18, 26), Cursor = Cursors.Hand, Background = Brushes.Transparent };
-            var art = Ui.Picture(g.Cover, 12, 600) as Grid;
-            art!.Height = 162;
+            var art = Ui.Picture(g.Cover, 12, 600);
+            art.Height = 162;
             var overlay = new Border { Background = Ui.Hex("#14FFFFFF"), Opacity = 0, CornerRadius = new CornerRadius(12) };
             art.Children.Add(overlay);
             if (g.IsDemo) { var d = Ui.Badge("DEMO", "Gold", "#1B1405", 11); d.HorizontalAlignment = HorizontalAlignment.Left; d.VerticalAlignment = VerticalAlignment.Top; d.Margin = new Thickness(10); art.Children.Add(d); }
             if (owned.Contains(g.Slug)) { var d = Ui.Badge("KÜTÜPHANEDE", "#CC0C0C0F", "#FFFFFF", 10); d.HorizontalAlignment = HorizontalAlignment.Right; d.VerticalAlignment = VerticalAlignment.Top; d.Margin = new Thickness(10); art.Children.Add(d); }
             card.Children.Add(art);
-            card.Children.Add(Ui.CreateText((g.Genre.Split(',')[0].Trim().ToUpper(Ui.Culture)), 10.5, "Subtle", FontWeights.Bold, new Thickness(2, 12, 0, 3)));
+            card.Children.Add(Ui.CreateText(g.Genre.Split(',')[0].Trim().ToUpper(Ui.Culture), 10.5, "Subtle", FontWeights.Bold, new Thickness(2, 12, 0, 3)));
             card.Children.Add(Ui.CreateText(g.Title, 16, "Text", FontWeights.SemiBold, new Thickness(2, 0, 0, 4)));
             var pdp = new DockPanel { Margin = new Thickness(2, 2, 0, 0) };
             var txt = Ui.CreateText(g.Price, 13.5, "Text", FontWeights.SemiBold);
@@ -173,7 +173,8 @@ public partial class MainWindow : Window
                 Background = new LinearGradientBrush(Color.FromRgb(0x17, 0x17, 0x1C), Color.FromRgb(0x10, 0x10, 0x14), 45)
             };
             var inner = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
-            inner.Children.Add(Ui.Icon("\uE734", 26, "Subtle", null) is var ic ? (ic, (ic as TextBlock)!.HorizontalAlignment = HorizontalAlignment.Center).ic is FrameworkElement f ? f : inner : inner);
+            var icon = Ui.Icon("\uE734", 26, "Subtle", null); icon.HorizontalAlignment = HorizontalAlignment.Center;
+            inner.Children.Add(icon);
             var sub = Ui.CreateText("Yeni oyunlar yolda", 13.5, "Muted", FontWeights.SemiBold, new Thickness(0, 10, 0, 0)); sub.HorizontalAlignment = HorizontalAlignment.Center;
             inner.Children.Add(sub);
             art.Child = inner;
