@@ -4,7 +4,7 @@ namespace PelreVio;
 
 /// Operator-local launcher preferences that must survive an in-place exe replace
 /// (in-app update) and sit OUTSIDE the userland install folder (which the game
-/// may wipe). Stored under %APPDATA%\OndisoGames\settings.json.
+/// may wipe). Stored under %APPDATA%\PelreVio\settings.json.
 public sealed class AppSettings
 {
     private static readonly object gate = new();
@@ -42,7 +42,7 @@ public sealed class AppSettings
     }
 
     /// Windows install root, e.g. `C:\Games`.
-    /// Empty = historical default (%APPDATA%\OndisoGames\<slug>).
+    /// Empty = historical default (%APPDATA%\PelreVio\<slug>).
     public string? InstallRoot { get; set; }
 
     /// slug → chosen install directory.  If the server manifest is ever

@@ -72,7 +72,7 @@ public sealed class Game
 
 public static class SelfTest
 {
-    /// `PelreVio selftest user pass [slug]` — the whole launcher path:
+    /// `PelreVio --selftest user pass [slug]` — the whole launcher path:
     /// sign in, list, claim, then download + verify + install the game.
     /// Writes a log so the operator can read what happened.
     public static async Task<int> Run(string[] args)
