@@ -78,7 +78,7 @@ public partial class MainWindow
 
     private FrameworkElement QueueRow(DownloadJob j, Dictionary<DownloadJob, Action> rows)
     {
-        var row = new DownloadCard();
+        var row = new QueueRowContext();
         row.Owner = this;
         row.Job = j;
         row.Game = row.Job.Game;
@@ -366,7 +366,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed class DownloadCard
+    private sealed class QueueRowContext
     {
         public MainWindow Owner;
         public DownloadJob Job;
