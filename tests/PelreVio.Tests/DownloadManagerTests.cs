@@ -18,13 +18,15 @@ public class DownloadManagerTests(TelranoFixture telrano)
     {
         Installer.Uninstall("vantablack");
         Installer.Uninstall("sessiz-koy");
+        var vantablack = await telrano.Detail("vantablack");
+        var sessizKoy = await telrano.Detail("sessiz-koy");
         var dm = new DownloadManager();
         var done = new List<string>();
         var both = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         dm.Completed += j => { lock (done) { done.Add(j.Game.Slug); if (done.Count == 2) both.TrySetResult(); } };
 
-        var first = dm.Enqueue(await telrano.Detail("vantablack"));
-        var second = dm.Enqueue(await telrano.Detail("sessiz-koy"));
+        var first = dm.Enqueue(vantablack);
+        var second = dm.Enqueue(sessizKoy);
         Assert.Equal(JobState.Running, first.State);
         Assert.Equal(JobState.Queued, second.State);
         Assert.Same(first, dm.Running);
