@@ -88,12 +88,13 @@ public sealed class Installer
         }
 
         var buffer = new byte[81920];
+        string root = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
         foreach (var f in files)
         {
             ct.ThrowIfCancellationRequested();
             // Manifestteki yol kurulum klasörünün içinde kalmalı.
             string target = Path.GetFullPath(Path.Combine(dir, f.path));
-            if (!target.StartsWith(Path.GetFullPath(dir) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            if (!target.StartsWith(root, StringComparison.Ordinal))
                 throw new InvalidDataException($"{f.path} kurulum klasörünün dışını gösteriyor.");
             bool ok;
             if (verify)
