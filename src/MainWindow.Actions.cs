@@ -335,10 +335,10 @@ public partial class MainWindow
 			Toast("Oyun açık", "Kaldırmadan önce oyunu kapat.", "error", []);
 			return;
 		}
-		var job = downloadManager.Find(g.Slug);
-		if (job != null) downloadManager.Cancel(job);
 		if (MessageBox.Show(this, g.Title + " bilgisayarından kaldırılsın mı?\n\n" + Installer.InstallDir(g.Slug), "Kaldır", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
 			return;
+		var job = downloadManager.Find(g.Slug);
+		if (job != null) downloadManager.Cancel(job);
 		string title = g.Title;
 		Task.Run(() => Installer.Uninstall(g.Slug)).ContinueWith(t => Dispatcher.Invoke(() =>
 		{
