@@ -86,12 +86,14 @@ public partial class MainWindow : Window
                 }
                 else { foreach (var a in heroUpdaters) a(); content.Opacity = 1; }
                 // accent glow rengi cover üzerinden
-                _ = ImageCache.Get(g.Cover, 200).ContinueWith(t => Dispatcher.Invoke(() => { if (t.Result != null) glow.Background = Ui.TintBrush(Ui.ExtractHex(t.Result), "121214", t.Result); }));
+                _ = ImageCache.Get(g.Cover, 200).ContinueWith(t => Dispatcher.Invoke(() => { if (t.Result != null && index == i) glow.Background = Ui.TintBrush(Ui.ExtractHex(t.Result), "121214", t.Result); }));
                 // görsel çapraz geçiş + ken-burns
                 var front = useA ? imgA : imgB; var back = useA ? imgB : imgA; useA = !useA;
-                _ = SetHeroImage(front, back, g.Hero, ph);
+                _ = SetHeroImage(front, back, g.Hero, ph, () => index == i);
                 for (int n = 0; n < thumbs.Count; n++) { bool act = n == i; Ui.To(thumbs[n].box, Border.BackgroundProperty, act ? Ui.FindBrush("Panel2") : Brushes.Transparent, 220); thumbs[n].bar.Width = act ? 44 : 0; }
-                heroTimer?.Stop(); heroTimer = new DispatcherTimer { Interval = HeroInterval };
+                heroTimer?.Stop();
+                if (items.Count < 2) return; // tek slaytta dönecek bir şey yok
+                heroTimer = new DispatcherTimer { Interval = HeroInterval };
                 heroTimer.Tick += (_, _) => ApplySlide((index + 1) % items.Count, true);
                 heroTimer.Start();
             }
@@ -125,10 +127,10 @@ public partial class MainWindow : Window
             return root;
         }
 
-        static async Task SetHeroImage(Image front, Image back, string url, Border ph)
+        static async Task SetHeroImage(Image front, Image back, string url, Border ph, Func<bool> current)
         {
             var bmp = await ImageCache.Get(url, 1920);
-            if (bmp == null) return;
+            if (bmp == null || !current()) return; // bu arada başka slayta geçildiyse eski resim üste çıkmasın
             front.Source = bmp;
             Panel.SetZIndex(front, 2); Panel.SetZIndex(back, 1);
             front.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(700)) { EasingFunction = Ui.EaseOut });
