@@ -283,7 +283,9 @@ public static class Ui
     /// <summary>URL'deki resmi çekip fade-in ile göster ve yer tutucuyu gizle; yüklenemezse yer tutucuya gradyan konur.</summary>
     public static async Task SetImage(Image img, string url, int decodeWidth = 0, UIElement? placeholder = null)
     {
+        img.Tag = url; // en son istenen resim: geç biten eski bir yükleme onun yerine geçmesin
         var src = await ImageCache.Get(url, decodeWidth);
+        if (!Equals(img.Tag, url)) return;
         if (src == null)
         {
             if (placeholder is Border b)
@@ -391,7 +393,10 @@ public static class Ui
         }
         sv.PreviewMouseWheel += (_, e) =>
         {
-            if (e.Handled) return; // iç kaydırıcı olayı yuttuysa karışma
+            if (e.Handled) return; // başka bir kaydırıcı olayı yuttuysa karışma
+            // önizleme önce dıştan geçer: imlecin altında kayabilen bir iç kaydırıcı varsa tekerlek onun
+            for (var d = e.OriginalSource as DependencyObject; d != null && d != sv; d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+                if (d is ScrollViewer inner && inner.ScrollableHeight > 0) return;
             if (!running) target = sv.VerticalOffset;
             target = Math.Clamp(target - e.Delta * 1.1, 0, sv.ScrollableHeight);
             e.Handled = true;
