@@ -54,7 +54,8 @@ public static class ImageCache
                 byte[] bytes = await http.GetByteArrayAsync(url).ConfigureAwait(false);
                 string tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";  // one per call: two widths of one picture can load at once
                 await File.WriteAllBytesAsync(tmp, bytes).ConfigureAwait(false);
-                File.Move(tmp, file, overwrite: true);
+                try { File.Move(tmp, file, overwrite: true); }
+                catch (IOException) when (File.Exists(file)) { File.Delete(tmp); } // the other width already put the same picture there and is reading it
             }
             using var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
             var bi = new BitmapImage();
