@@ -123,7 +123,6 @@ public partial class MainWindow : Window
             }
             stage.MouseLeftButtonUp += (_, _) => GoGame(items[index >= 0 ? index : 0].Slug);
             ApplySlide(0, false);
-            if (items.Count > 1) { heroTimer?.Stop(); heroTimer = new DispatcherTimer { Interval = HeroInterval }; heroTimer.Tick += (_, _) => ApplySlide((index + 1) % items.Count, true); heroTimer.Start(); }
             return root;
         }
 
